@@ -75,7 +75,7 @@ public static class Certificates
             var end = text.IndexOf(endLine, bodyStart, StringComparison.Ordinal);
             if (end < 0)
             {
-                var line = InputException.Locate(text, begin).line;
+                var line = InputException.Locate(text, begin).Line;
                 // A private-key label is not echoed in the message; only "... PRIVATE KEY" is
                 // shown.
                 throw new InputException($"The block that begins on line {line} has no matching \"{End}{(label.Contains("PRIVATE KEY") ? "... PRIVATE KEY" : label)}{Dashes}\" line, so it is incomplete.", line, 1);
@@ -87,7 +87,7 @@ public static class Certificates
             {
                 byte[] der;
                 try { der = Base64Codec.Decode(text[bodyStart..end]); }
-                catch (InputException inner) { var line = InputException.Locate(text, begin).line; throw new InputException($"The certificate that begins on line {line} is damaged: the text between its BEGIN and END lines is not valid Base64.", line, 1, inner); }
+                catch (InputException inner) { var line = InputException.Locate(text, begin).Line; throw new InputException($"The certificate that begins on line {line} is damaged: the text between its BEGIN and END lines is not valid Base64.", line, 1, inner); }
                 ReadDer(der, now, certs, notes, ref privateKey);
             }
             else { notes.Add("A block labelled \"" + label + "\" was skipped: it is not a certificate."); }

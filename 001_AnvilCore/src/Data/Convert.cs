@@ -595,7 +595,7 @@ public static partial class Converter
 				lists = true;
 				// Arrays and objects are written as compact JSON with no quoting forced.
 				// AppendCell still decides whether the delimiter or quotes inside require it.
-				Csv.AppendCell(sb, DataNodeJson.Write(v), d, false);
+				Csv.AppendCell(sb, DataNodeJson.Write(v, null), d, false);
 				return;
 		}
 	}

@@ -21,8 +21,8 @@ internal static class JsonEngine
     /// InputException that carries a line and column. The buffer is always handed back to the pool,
     /// even when reading fails.
     /// </summary>
-    public static JsonReport Run(Stream input, JsonSink sink, bool lenient, int maxDepth, Work work,
-                                 bool droppedWording = true)
+    public static JsonReport Run(Stream input, JsonSink sink, bool lenient, int defaultMaxDepth, Work work,
+                                 bool enforceSourceLimits = true)
     {
         ArgumentNullException.ThrowIfNull(input);
         work ??= Work.None;
@@ -30,7 +30,7 @@ internal static class JsonEngine
         // Comments and trailing commas are accepted only in lenient mode.
         var options = new JsonReaderOptions
         {
-            MaxDepth            = maxDepth,
+            MaxDepth            = defaultMaxDepth,
             CommentHandling     = lenient ? JsonCommentHandling.Allow : JsonCommentHandling.Disallow,
             AllowTrailingCommas = lenient,
         };
@@ -182,7 +182,7 @@ internal static class JsonEngine
                     var (line, col, at) = pos.LocateError(buf, held, ex.LineNumber ?? 0, ex.BytePositionInLine ?? 0);
                     // The text passed on starts at the error position, so the message can name the
                     // character that was found there.
-                    throw Friendly(ex.Message, line, col, buf.AsSpan(at, held - at), maxDepth, ex);
+                    throw Friendly(ex.Message, line, col, buf.AsSpan(at, held - at), defaultMaxDepth, ex);
                 }
 
                 // At end of input the reader was given the final block. Anything it did not raise
@@ -231,12 +231,12 @@ internal static class JsonEngine
             warnings.Add(new JsonWarning($"{duplicates - MaxDuplicateWarnings:N0} more duplicate names are not listed.", 0, 0));
         if (lenientFinds > 0)
             warnings.Add(new JsonWarning(
-                Plural(lenientFinds, "comment") + (droppedWording
+                Plural(lenientFinds, "comment") + (enforceSourceLimits
                     ? " left out of the output."            // comments were removed
                     : " accepted. Comments are not part of standard JSON."),
                 0, 0));
         if (queue > 0)
-            warnings.Add(new JsonWarning(Plural(queue, "trailing comma") + (droppedWording
+            warnings.Add(new JsonWarning(Plural(queue, "trailing comma") + (enforceSourceLimits
                     ? " left out of the output."
                     : " accepted. Trailing commas are not part of standard JSON."), 0, 0));
 

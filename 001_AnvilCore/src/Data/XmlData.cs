@@ -139,7 +139,7 @@ internal static class XmlData
         DataNode? root = null;
         try
         {
-            using XmlReader r = Xml.Open(text, dtd: false);
+            using XmlReader r = Xml.Open(text, ignoreWhitespace: false);
             while (r.Read())
                 switch (r.NodeType)
                 {

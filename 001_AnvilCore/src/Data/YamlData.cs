@@ -196,7 +196,7 @@ internal static partial class YamlData
                         // A key that is a list or mapping has no scalar text, so its JSON form
                         // stands in as the name; this path is also taken for an alias to a
                         // collection.
-                        top.Key = DataNodeJson.Write(v);
+                        top.Key = DataNodeJson.Write(v, null);
                         complexKeys = true;
                     }
                     return;

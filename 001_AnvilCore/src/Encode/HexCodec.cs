@@ -1,5 +1,8 @@
 namespace Anvil.Core.Encode;
 
+/// <summary>The character written between hexadecimal bytes.</summary>
+public enum HexSeparator { None, Space, Colon }
+
 /// <summary>
 /// How bytes are laid out as hexadecimal: letter case, the separator between bytes and
 /// whether a 0x prefix is written.

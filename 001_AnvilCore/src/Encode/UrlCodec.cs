@@ -22,5 +22,5 @@ public sealed record UrlParts(
     string Fragment)
 {
     /// <summary>The path with its percent codes decoded.</summary>
-    public string DecodedPath => UrlCodec.Decode(Path, UrlForm.Component, plusIsSpace: false);
+    public string DecodedPath => UrlCodec.Decode(Path, UrlForm.Component, plusAsSpace: false);
 }

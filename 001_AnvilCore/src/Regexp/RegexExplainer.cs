@@ -514,7 +514,7 @@ public static class RegexExplainer
                 var thing = target.Lit is { } run
                     ? LiteralMeaning(run.ToString(run.Length - target.LastUnitChars, target.LastUnitChars), o.I)
                     : "the piece before the comment";
-                Add(Pos, len, "a repeat mark for " + thing + ": " + howMany + (problem is { } apartProblem ? " (" + apartProblem + ")" : ""), depth, problem is null ? RegexPartKind.Quantifier : RegexPartKind.Problem, problem is not null);
+                Add(Pos, len, "a repeat mark for " + thing + ": " + howMany + (problem is { } apartProblem ? " (" + apartProblem + ")" : ""), depth, problem is null ? RegexPartKind.Repeat : RegexPartKind.Problem, problem is not null);
                 // Marking the target as quantified and clearing Lit stops later characters from
                 // joining the run across the repeat mark.
                 target.Quantified = true;

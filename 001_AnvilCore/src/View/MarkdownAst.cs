@@ -2,24 +2,12 @@ namespace Anvil.Core.View;
 
 // ---------- Block ----------
 
-public abstract record MdBlock;
-/// <summary>
-/// Records compare list members by reference, so two nodes built from equal but separate lists are
-/// not equal; compare contents when diffing trees.
-/// </summary>
-public sealed record MdParagraph(IReadOnlyList<MdInline> Inlines) : MdBlock;
-public sealed record MdHeading(int Level, IReadOnlyList<MdInline> Inlines) : MdBlock;
 public sealed record MdBlockQuote(IReadOnlyList<MdBlock> Blocks) : MdBlock;
 /// <summary>
 /// Having no members, every instance of this record equals every other.
 /// </summary>
 public sealed record MdThematicBreak : MdBlock;
 public sealed record MdHtmlBlock(string Text) : MdBlock;
-
-public sealed record MdList(ListStyle Style, int StartIndex, IReadOnlyList<MdItem> Items) : MdBlock
-{
-    public bool IsLoose { get; init; }
-}
 
 /// <summary>
 /// A null Checked means the item is not a task item, which differs from Incomplete.
@@ -51,7 +39,5 @@ public sealed record MdLineBreak(bool Hard) : MdInline;
 
 // ---------- Table ----------
 
-public sealed record MdTable(IReadOnlyList<MdTableAlign> Alignments, MdTableRow Header, IReadOnlyList<MdTableRow> Body) : MdBlock;
-public sealed record MdTableRow(IReadOnlyList<MdTableCell> Cells);
 public sealed record MdTableCell(IReadOnlyList<MdInline> Inlines);
 public enum MdTableAlign { None, Left, Center, Right }

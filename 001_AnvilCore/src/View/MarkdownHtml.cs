@@ -21,7 +21,7 @@ public sealed record MdTarget(string Url, MdTargetKind Kind, string Scheme)
     public bool IsUnsafe => Kind == MdTargetKind.Unsafe;
 
     /// <summary>Whether this stays within the document.</summary>
-    public bool IsLocal => Kind is MdTargetKind.Anchor or MdTargetKind.Entry or MdTargetKind.Asset or MdTargetKind.Relative;
+    public bool IsLocal => Kind is MdTargetKind.Fragment or MdTargetKind.LocalPath;
 }
 
 /// <summary>

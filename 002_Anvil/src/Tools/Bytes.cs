@@ -232,7 +232,7 @@ public sealed class UrlTool : TextTool
                         [("component", "One value"), ("whole", "A whole address")]),
                     new Flag("plus", "+ means a space (form data)", false),
                 ],
-                Run = a => Result.Of(UrlCodec.Decode(a.Text, a.Choice("form") == "whole" ? UrlForm.Whole : UrlForm.Component, a.Flag("plus"))),
+                Run = a => Result.Of(UrlCodec.Decode(a.Text, a.Choice("form") == "whole" ? UrlForm.WholeUrl : UrlForm.Component, a.Flag("plus"))),
             },
             new Mode
             {
@@ -245,7 +245,7 @@ public sealed class UrlTool : TextTool
                         [("component", "One value"), ("whole", "A whole address")]),
                     new Flag("plus", "Write spaces as + (form data)", false),
                 ],
-                Run = a => Result.Of(UrlCodec.Encode(a.Text, a.Choice("form") == "whole" ? UrlForm.Whole : UrlForm.Component, a.Flag("plus"))),
+                Run = a => Result.Of(UrlCodec.Encode(a.Text, a.Choice("form") == "whole" ? UrlForm.WholeUrl : UrlForm.Component, a.Flag("plus"))),
             },
         ],
     };
@@ -532,7 +532,7 @@ public sealed class UnicodeTool : TextTool
                     "uplus"  => UnicodeEscapeStyle.UPlus,
                     "html"   => UnicodeEscapeStyle.HtmlHex,
                     _        => UnicodeEscapeStyle.BackslashU4,
-                }, a.Flag("all"), upper: !a.Flag("lower"))),
+                }, a.Flag("all"), upperCase: !a.Flag("lower"))),
             },
             new Mode
             {

@@ -44,8 +44,8 @@ public sealed class BytesTool : TextTool
                         var sections = new List<Section>
                         {
                             new("", [new Fact("Read as", ByteSizes.FormatValue(reading.Value) + " " + reading.Unit.Name),
-                                     new Fact("In short", ByteSizes.Humanise(reading.Bytes, decimalUnits: false) + "  =  " +
-                                                          ByteSizes.Humanise(reading.Bytes, decimalUnits: true), "accent")]),
+                                     new Fact("In short", ByteSizes.Humanise(reading.Bytes, binary: true) + "  =  " +
+                                                          ByteSizes.Humanise(reading.Bytes, binary: false), "accent")]),
                             Group("Decimal units (powers of 1,000)", u => !u.IsBinary && !u.IsBits),
                             Group("Binary units (powers of 1,024)",  u => u.IsBinary && !u.IsBits),
                         };

@@ -31,7 +31,7 @@ public sealed class CaseTool : TextTool
         {
             (CaseStyle.Camel, "camel"), (CaseStyle.Pascal, "pascal"), (CaseStyle.Snake, "snake"),
             (CaseStyle.Kebab, "kebab"), (CaseStyle.Constant, "constant"), (CaseStyle.Title, "title"),
-            (CaseStyle.Sentence, "sentence"), (CaseStyle.UpperAll, "upper"), (CaseStyle.LowerAll, "lower"),
+            (CaseStyle.Sentence, "sentence"), (CaseStyle.Upper, "upper"), (CaseStyle.Lower, "lower"),
         }.Select(m => new Mode
         {
             Id = m.Item2,

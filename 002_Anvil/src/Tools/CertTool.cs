@@ -65,7 +65,7 @@ public sealed class CertTool : TextTool
                             new("Valid from", c.NotBefore.ToLocalTime().ToString("ddd d MMM yyyy, HH:mm:ss zzz")),
                             new("Valid to", c.NotAfter.ToLocalTime().ToString("ddd d MMM yyyy, HH:mm:ss zzz")),
                             new("Names covered", c.Names.Count == 0 ? "None listed (only the subject's common name)" :
-                                string.Join("\n", c.Names.Select(n => $"{(n.Kind switch { CertificateNameKind.DnsName => "DNS", CertificateNameKind.IpAddress => "IP", CertificateNameKind.Email => "Email", CertificateNameKind.Uri => "URI", _ => "Other" })}: {n.Value}"))),
+                                string.Join("\n", c.Names.Select(n => $"{(n.Kind switch { CertificateNameKind.Dns => "DNS", CertificateNameKind.IpAddress => "IP", CertificateNameKind.Email => "Email", CertificateNameKind.Uri => "URI", _ => "Other" })}: {n.Value}"))),
                             new("Key", $"{c.KeyType}, {c.KeySize} bits" + (c.Curve != null ? $", curve {c.Curve}" : "")),
                             new("Signature algorithm", c.SignatureAlgorithm),
                             new("SHA-256 fingerprint", c.Sha256Fingerprint),

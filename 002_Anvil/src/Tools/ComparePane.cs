@@ -301,7 +301,7 @@ public sealed class ComparePane : ToolView
             IgnoreAllWhitespace = _allSpace.On,
             IgnoreCase = _case.On,
             IgnoreLineEndings = _eol.On,
-            Granularity = _chars.On ? DiffGranularity.Character : DiffGranularity.Line
+            Granularity = _chars.On ? DiffGranularity.Character : DiffGranularity.Word
         };
         // Both sets of options are captured every time, even though only one set applies to the
         // current mode.
@@ -428,7 +428,7 @@ public sealed class ComparePane : ToolView
         if (_result is null) return;
         // The filtered view is a new list built on each toggle, so switching "only show changes"
         // never reruns the comparison.
-        _rows.ItemsSource = _onlyChanges.On ? _result.Rows.Where(r => r.Kind != ChangeKind.Equal).ToList() : _result.Rows;
+        _rows.ItemsSource = _onlyChanges.On ? _result.Rows.Where(r => r.Kind != DiffKind.Same).ToList() : _result.Rows;
     }
 
     public override void Load(string text)

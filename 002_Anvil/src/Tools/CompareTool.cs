@@ -1,8 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Media;
 using Anvil.Core.Diff;
-using Anvil.Tools.Widgets;
 
 namespace Anvil.Tools;
 

@@ -136,7 +136,7 @@ public sealed class HashTool : TextTool
                     {
                         "hex" => KeyFormat.Hex,
                         "base64" => KeyFormat.Base64,
-                        _ => KeyFormat.Utf8
+                        _ => KeyFormat.Text
                     });
 
                     var expected = a.Str("expected").Trim();

@@ -215,7 +215,7 @@ public sealed class HexViewPane : ToolView
             pattern = _kind.Value switch
             {
                 1 => HexText.PatternFromText(_find.Text, HexTextEncoding.Utf8, _nocase.IsChecked == true),
-                2 => HexText.PatternFromText(_find.Text, HexTextEncoding.Utf16, _nocase.IsChecked == true),
+                2 => HexText.PatternFromText(_find.Text, HexTextEncoding.Utf16LE, _nocase.IsChecked == true),
                 3 => HexText.PatternFromText(_find.Text, HexTextEncoding.Windows1252, _nocase.IsChecked == true),
                 _ => HexText.PatternFromHex(_find.Text),
             };

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -271,7 +272,7 @@ public sealed class JsonTreeView : DockPanel, IDisposable
     {
         JsonKind.String => Kit.Good,
         JsonKind.Number => Kit.Urgent,
-        JsonKind.True or JsonKind.False => Kit.Violet,
+        JsonKind.Boolean => Kit.Violet,
         _ => Kit.Dim,
     };
 
@@ -367,7 +368,7 @@ public sealed class JsonTreeView : DockPanel, IDisposable
             if (_cts != cts) return;
 
             _hits = r.Hits.ToList();
-            _found.Text = _hits.Count == 0 ? "No match" : $"{_hits.Count:N0}{(r.Capped ? "+" : "")} {(_hits.Count == 1 ? "match" : "matches")}";
+            _found.Text = _hits.Count == 0 ? "No match" : $"{_hits.Count:N0}{(r.Truncated ? "+" : "")} {(_hits.Count == 1 ? "match" : "matches")}";
             if (_hits.Count > 0) Step(1);
         }
 

@@ -79,8 +79,8 @@ public sealed class JwtTool : TextTool
                     var tone = jwt.Status switch
                     {
                         JwtTimeStatus.Expired => "bad",
-                        JwtTimeStatus.TooEarly => "watch",
-                        JwtTimeStatus.Current => "good",
+                        JwtTimeStatus.NotYetValid => "watch",
+                        JwtTimeStatus.Valid => "good",
                         _ => "dim"
                     };
 
@@ -120,7 +120,7 @@ public sealed class JwtTool : TextTool
                         {
                             "base64" => KeyFormat.Base64,
                             "hex" => KeyFormat.Hex,
-                            _ => KeyFormat.Utf8
+                            _ => KeyFormat.Text
                         }),
                         "key" when a.Str("key").Trim().Length > 0 => Anvil.Core.Crypto.Jwt.VerifyWithKey(token, a.Str("key")),
                         _ => null

@@ -30,7 +30,7 @@ public sealed class LinesTool : TextTool
                     new Flag("desc", "Descending", false), new Flag("nocase", "Ignore case", false),
                 },
                 Run = a => Result.Of(LineTools.Sort(a.Text, new SortOptions(
-                    a.Choice("by") switch { "natural" => SortBy.Natural, "length" => SortBy.Length, _ => SortBy.Text },
+                    a.Choice("by") switch { "natural" => SortBy.NaturalNumbers, "length" => SortBy.Length, _ => SortBy.Text },
                     a.Flag("desc"), a.Flag("nocase")), a.Work)),
             },
             new Mode

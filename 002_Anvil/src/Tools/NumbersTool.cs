@@ -28,9 +28,9 @@ public sealed class NumbersTool : TextTool
                     Options =
                     [
                         new Choice("base", "Read it as",
-                            ("auto", "By its prefix, else decimal"), ("2", "Binary"), ("8", "Octal"), ("10", "Decimal"), ("16", "Hexadecimal")),
+                            [("auto", "By its prefix, else decimal"), ("2", "Binary"), ("8", "Octal"), ("10", "Decimal"), ("16", "Hexadecimal")]),
                         new Choice("bits", "Bit view",
-                            ("auto", "Smallest that fits"), ("8", "8 bits"), ("16", "16 bits"), ("32", "32 bits"), ("64", "64 bits")),
+                            [("auto", "Smallest that fits"), ("8", "8 bits"), ("16", "16 bits"), ("32", "32 bits"), ("64", "64 bits")]),
                         new Flag("group", "Group digits", true),
                     ],
                     Run = a =>

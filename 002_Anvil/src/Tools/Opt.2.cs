@@ -4,16 +4,14 @@ using Anvil.Ui;
 
 namespace Anvil.Tools;
 
-/// A configuration option the sidebar renders for a mode, with an id and a visible label.
-public abstract record Opt(string Id, string Label);
-
 /// <summary>
 /// Whether a mode reads input text at all; the consumer of each value lies outside these files.
 /// </summary>
 public enum InputKind
 {
-    NeedsNothing,
-    NeedsNoText,
+    Text,
+    None,
+    TextOrFile,
 }
 
 /// A mode the sidebar offers: its selector shows `Label`, `Run` cooks the source into a result.

@@ -330,7 +330,7 @@ public sealed class RegexPane : ToolView {
     }
 
     var cts = this._cts = new CancellationTokenSource();
-    var work = new Work(cts.Token);
+    var work = new Work(cts.Token, null);
     var watch = System.Diagnostics.Stopwatch.StartNew();
     RegexMatchResult? found = null;
     RegexReplaceResult? replaced = null;
@@ -340,7 +340,7 @@ public sealed class RegexPane : ToolView {
         var f = RegexTool.Match(pattern, flags, text, RegexTool.DefaultTimeout, 1000, work);
         // The replacement is only worked out while the Replace page is open and only after a clean
         // match, so a timed out or broken pattern is not run a second time.
-        var r = tab == "replace" && f.Status == RegexStatus.Ok ? RegexTool.Replace(pattern, flags, text, replacement, RegexTool.DefaultTimeout, 1000, work) : null;
+        var r = tab == "replace" && f.Status == RegexStatus.Completed ? RegexTool.Replace(pattern, flags, text, replacement, RegexTool.DefaultTimeout, 1000, work) : null;
         return (f, r);
       }, cts.Token);
     }
@@ -396,7 +396,7 @@ public sealed class RegexPane : ToolView {
       shown.Add(new($"{index}.  at {m.Index}, length {m.Length}", facts));
     }
     // "No match" appears only for a finished search; a timed out one already says it was stopped.
-    if (found.Matches.Count == 0 && found.Status == RegexStatus.Ok) shown.Add(new("", [new("", "No match in the test text.", "dim")]));
+    if (found.Matches.Count == 0 && found.Status == RegexStatus.Completed) shown.Add(new("", [new("", "No match in the test text.", "dim")]));
     if (found.Matches.Count > 200) shown.Add(new("", [new("", $"{found.Matches.Count - 200:N0} more matches are highlighted in the text but not listed here.", "dim")]));
     this._matches.Show(shown);
     this._lastOutput = FactsView.AsText(shown);
@@ -454,10 +454,10 @@ public sealed class RegexPane : ToolView {
   }
 
   private static Brush Colour(RegexPartKind k) => k switch {
-    RegexPartKind.Class or RegexPartKind.EscapeClass or RegexPartKind.CharClass => Kit.Blue,
-    RegexPartKind.AnchorStart or RegexPartKind.AnchorEnd or RegexPartKind.Boundary => Kit.Good,
-    RegexPartKind.Quantifier or RegexPartKind.Alternation or RegexPartKind.GroupStart or RegexPartKind.Replacement => Kit.Violet,
-    RegexPartKind.EscapeChar => Kit.Urgent,
+    RegexPartKind.CharacterClass or RegexPartKind.Any => Kit.Blue,
+    RegexPartKind.Anchor => Kit.Good,
+    RegexPartKind.Repeat or RegexPartKind.Alternation or RegexPartKind.Group => Kit.Violet,
+    RegexPartKind.Escape => Kit.Urgent,
     RegexPartKind.Comment => Kit.Faint,
     _ => (Brush)Kit.Fg,
   };

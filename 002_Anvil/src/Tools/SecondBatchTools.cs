@@ -199,7 +199,7 @@ public sealed class UuidTool : TextTool
     /// The flag is phrased negatively, so hyphens stay on by default and ticking "No hyphens" turns
     /// them off.
     /// </summary>
-    private static UuidFormat Format(Args a) => new(Hyphens: !a.Flag("nohyphens"), Uppercase: a.Flag("upper"), Braces: a.Flag("braces"));
+    private static UuidFormat Format(Args a) => new(Hyphens: !a.Flag("nohyphens"), UpperCase: a.Flag("upper"), Braces: a.Flag("braces"));
 
     protected override Spec Build() => new()
     {
@@ -272,7 +272,7 @@ public sealed class RandomTool : TextTool
                     new Flag("upper", "A-Z", true),
                     new Flag("digits", "0-9", true),
                     new Flag("symbols", "Symbols", false),
-                    new TextOpt("custom", "Also these characters", "", Placeholder: "Any extra characters to draw from", Width: 120),
+                    new TextOpt("custom", "Also these characters", "", Hint: "Any extra characters to draw from", Width: 120),
                     new Flag("clear", "Leave out look-alikes (I l 1 | O 0 o)", false),
                     new Flag("each", "At least one of each kind", true),
                 ],

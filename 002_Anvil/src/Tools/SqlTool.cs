@@ -31,7 +31,7 @@ public sealed class SqlTool : TextTool
 	private static SqlKeywordCase Case(Args a) => a.Choice("case") switch
 	{
 		"lower" => SqlKeywordCase.Lower,
-		"keep" => SqlKeywordCase.AsWritten,
+		"keep" => SqlKeywordCase.Preserve,
 		_ => SqlKeywordCase.Upper
 	};
 

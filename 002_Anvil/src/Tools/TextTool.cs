@@ -1,5 +1,4 @@
 using System.Windows;
-using Anvil.IO;
 using Anvil.Ui;
 
 namespace Anvil.Tools;

@@ -99,7 +99,7 @@ namespace Anvil.Tools
             _mode = spec.Modes[0];
 
             foreach (var o in spec.Options.Concat(spec.Modes.SelectMany(m => m.Options)))
-                _values[o.Id] = Default(o);
+                _values.TryAdd(o.Id, Default(o));
 
             var core = new StackPanel();
 
@@ -283,9 +283,9 @@ namespace Anvil.Tools
                 case Choice ch:
                     // The width scales with the longest label and is clamped to 90..300. For
                     // example, a 10-character label gives 10 × 7.4 + 44 = 118.
-                    var p = new Picker(Math.Clamp(ch.Options.Max(x => x.Label.Length) * 7.4 + 44, 90, 300));
+                    var p = new Picker(Math.Clamp(ch.Options.Max(x => x.Display.Length) * 7.4 + 44, 90, 300));
                     p.SetOptions(
-                        ch.Options.Select((x, i) => (x.Label, (long)i)),
+                        ch.Options.Select((x, i) => (x.Display, (long)i)),
                         Array.FindIndex(ch.Options, x => x.Value == (string)_values[o.Id]));
                     p.Picked += i => Put(o.Id, ch.Options[(int)i].Value);
                     return Labelled(o, p);
@@ -540,7 +540,7 @@ namespace Anvil.Tools
             _out.Binary = r.Binary; _out.BinaryName = r.BinaryName;
             var syntax = r.Syntax ?? mode.OutputSyntax ?? _spec.OutputSyntax;
             if (r.View != null) _out.ShowView(r.View(), r.Text ?? "");
-            else if (r.Sections != null) _out.ShowSections(r.Sections);
+            else if (r.Sections != null) _out.ShowSections(r.Sections, r.Text);
             else if (r.Large != null) _out.ShowLarge(r.Large);
             else if (r.Utf8 != null) _out.ShowText(Encoding.UTF8.GetString(r.Utf8, 0, r.Utf8Length), syntax);
             else _out.ShowText(r.Text ?? "", syntax);

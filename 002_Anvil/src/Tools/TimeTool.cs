@@ -93,7 +93,7 @@ public sealed class TimeTool : TextTool
                                 // Rethrown with the 1-based line number so the person sees which
                                 // line failed; lines are counted after blank ones are removed, so
                                 // the number can differ from the line in the editor.
-                                throw new InputException(ex.Message, i + 1, innerException: ex);
+                                throw new InputException(ex.Message, i + 1, inner: ex);
                             }
 
                             // Each line is described against the same a.Now, so relative times in
@@ -142,7 +142,7 @@ public sealed class TimeTool : TextTool
                     var r = Result.Facts([new Section("", facts)]);
                     // The copyable text is always seconds, with decimals so sub-second input is
                     // not lost.
-                    r.Text = UnixTime.ToUnixText(parsed.Moment, EpochUnit.Seconds, decimals: true);
+                    r.Text = UnixTime.ToUnixText(parsed.Moment, EpochUnit.Seconds, whole: false);
                     if (parsed.Note.Length > 0) r.Note(parsed.Note);
                     return r;
                 },
@@ -157,8 +157,8 @@ public sealed class TimeTool : TextTool
                 Options = [
                     Shared.ZoneOpt("from", "From"),
                     new TextOpt("to", "To", "UTC",
-                        hint: "Local, UTC, an offset such as +05:30, or a zone name such as " +
-                              "Europe/London or India Standard Time", width: 170, lines: 1),
+                        Hint: "Local, UTC, an offset such as +05:30, or a zone name such as " +
+                              "Europe/London or India Standard Time", Width: 170, Lines: 1),
                 ],
                 Run = a =>
                 {
@@ -176,7 +176,7 @@ public sealed class TimeTool : TextTool
                         return Result.Facts([new Section("",
                         [
                             new Fact("Given", parsed.Moment.ToString("yyyy-MM-dd HH:mm:ss zzz")),
-                            new Fact("In " + to.Id, fromIt.ToString("yyyy-MM-dd HH:mm:ss zzz"), emphasis: "accent"),
+                            new Fact("In " + to.Id, fromIt.ToString("yyyy-MM-dd HH:mm:ss zzz"), Tone: "accent"),
                             new Fact("UTC", parsed.Moment.UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss") + "Z"),
                         ])])
                         .Note("The date names its own offset, so the \"From\" zone was not used.");
@@ -191,15 +191,15 @@ public sealed class TimeTool : TextTool
                     var facts2 = new List<Fact>
                     {
                         new("In " + from.Id, conversion.Source.ToString("yyyy-MM-dd HH:mm:ss zzz")),
-                        new("In " + to.Id, conversion.Target.ToString("yyyy-MM-dd HH:mm:ss zzz"), emphasis: "accent"),
+                        new("In " + to.Id, conversion.Target.ToString("yyyy-MM-dd HH:mm:ss zzz"), Tone: "accent"),
                         new("UTC", conversion.Source.UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss") + "Z"),
                     };
                     // Both other readings exist only for an ambiguous clock time, one that happens
                     // twice when clocks go back; both are shown so the person can pick.
                     if (conversion.OtherSource is { } os && conversion.OtherTarget is { } ot)
                     {
-                        facts2.Add(new Fact("Other reading, " + from.Id, os.ToString("yyyy-MM-dd HH:mm:ss zzz"), emphasis: "watch"));
-                        facts2.Add(new Fact("Other reading, " + to.Id, ot.ToString("yyyy-MM-dd HH:mm:ss zzz"), emphasis: "watch"));
+                        facts2.Add(new Fact("Other reading, " + from.Id, os.ToString("yyyy-MM-dd HH:mm:ss zzz"), Tone: "watch"));
+                        facts2.Add(new Fact("Other reading, " + to.Id, ot.ToString("yyyy-MM-dd HH:mm:ss zzz"), Tone: "watch"));
                     }
 
                     var r = Result.Facts([new Section("", facts2)]);
@@ -250,7 +250,7 @@ public sealed class TimeTool : TextTool
                         if (s.Equals("now", System.StringComparison.OrdinalIgnoreCase))
                             return a.Now;
                         try { return DateParser.Parse(s, zone).Moment; }
-                        catch (InputException ex) { throw new InputException(ex.Message, line, innerException: ex); }
+                        catch (InputException ex) { throw new InputException(ex.Message, line, inner: ex); }
                     }
 
                     var from = Day(lines[0], 1);
@@ -261,7 +261,7 @@ public sealed class TimeTool : TextTool
 
                     return Result.Facts([new Section("",
                     [
-                        new Fact("Difference", gap.Summary, emphasis: "accent"),
+                        new Fact("Difference", gap.Summary, Tone: "accent"),
                         new Fact("Direction", gap.Sign < 0 ? "The second date is earlier" :
                                               gap.Sign > 0 ? "The second date is later" : "The same moment"),
                         new Fact("Total days", gap.TotalDays.ToString("#,0.#####")),

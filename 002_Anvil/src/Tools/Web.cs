@@ -4,11 +4,6 @@ using System.Text.RegularExpressions;
 
 using Anvil.Core.Format;
 
-using Args = Anvil.Core.Args;
-using Tool = Anvil.Core.Tool;
-using Spec = Anvil.Core.Spec;
-using Opt = Anvil.Core.Opt;
-using Result = Anvil.Core.Result;
 
 /// <summary>HTML, CSS and JavaScript. Format and minify, neither of which changes what the code means.</summary>
 public sealed class WebTool : TextTool

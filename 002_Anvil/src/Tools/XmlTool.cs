@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using Anvil.Core;
 using Anvil.Core.Data;

@@ -11,6 +11,8 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Anvil.Core.View;
 using Anvil.Ui;
+using Section = System.Windows.Documents.Section;
+using Table = System.Windows.Documents.Table;
 
 namespace Anvil.Tools;
 
@@ -83,7 +85,7 @@ public sealed class MarkdownTool : TextTool
                 {
                     Id = "html", Label = "As HTML", OutputTitle = "HTML", OutputSyntax = "html", SaveExt = "html",
                     Options = [new Flag("raw", "Pass HTML in the source through unchanged", false)],
-                    Run = a => Result.Of(Markdown.ToHtml(a.Text, new MarkdownHtmlOptions(Raw: a.Flag("raw")), a.Work)),
+                    Run = a => Result.Of(Markdown.ToHtml(a.Text, new MarkdownHtmlOptions(AllowRawHtml: a.Flag("raw")), a.Work)),
                 },
             ],
         };
@@ -341,7 +343,7 @@ public sealed partial class MarkdownPreview : DockPanel
                     {
                         var p = new Paragraph { Margin = new Thickness(0) };
                         p.FontWeight = head ? FontWeights.SemiBold : FontWeights.Normal;
-                        p.TextAlignment = t.Alignments[i] switch { MdAlign.Center => TextAlignment.Center,
+                        p.TextAlignment = t.Alignments[i] switch { MdAlign.Centre => TextAlignment.Center,
                                                                    MdAlign.Right => TextAlignment.Right, _ => TextAlignment.Left };
                         Inlines(p.Inlines, row.Cells[i].Inlines);
                         r.Cells.Add(new TableCell(p)

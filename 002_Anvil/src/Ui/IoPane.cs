@@ -366,15 +366,18 @@ public sealed class IoPane : DockPanel
     }
 
     private IReadOnlyList<Section>? _sections;
+    /// <summary>The plain form a tool gave beside its sections, which Copy, Save and Send read when set.</summary>
+    private string? _sectionsText;
 
     /// <summary>
     /// Show output as highlighted label/value pairs rather than text. The plain form is kept too, for
     /// copying, saving, and piping into the next tool, which all read it the same way they read text.
     /// </summary>
-    public void ShowSections(IReadOnlyList<Section> sections)
+    public void ShowSections(IReadOnlyList<Section> sections, string? textForm = null)
     {
         DropView();
         _sections = sections;
+        _sectionsText = textForm;
         // The box is emptied so its old text or Large content cannot leak into Copy or Save.
         // AllText then reads the sections instead.
         Box.Set("");
@@ -411,7 +414,7 @@ public sealed class IoPane : DockPanel
     public string AllText()
     {
         if (_sections == null) return Box.Text;
-        return FactsView.AsText(_sections);
+        return _sectionsText ?? FactsView.AsText(_sections);
     }
 
     /// <summary>True when there is something here to copy, save, or push on.</summary>

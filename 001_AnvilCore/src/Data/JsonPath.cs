@@ -45,11 +45,11 @@ public static class JsonPath
 
             var raw = JsonMarshal.GetRawUtf8Value(node.El);
             all.Write(raw);
-            matches.Add(new JsonPathMatch(node.Path(), Write(raw, indentText)));
+            matches.Add(new JsonPathMatch(node.Path(), Write(raw, indentText, lenient, work)));
         }
 
         all.WriteByte((byte)']');
-        return new JsonPathResult(Write(all.GetBuffer().AsSpan(0, (int)all.Length), indentText), matches.Count, truncated, matches);
+        return new JsonPathResult(Write(all.GetBuffer().AsSpan(0, (int)all.Length), indentText, lenient, work), matches.Count, truncated, matches);
     }
 
     /// <summary>Reads the path alone; a path that cannot be read gives PathParser's InputException, with its column.</summary>
@@ -78,20 +78,13 @@ public static class JsonPath
         sb.Append("']");
     }
 
-    /// <summary>The document's own text of one value, or of the array of all matches, written with the indent.</summary>
-    private static string Write(ReadOnlySpan<byte> json, string? indent)
+    /// <summary>The document's own text of one value, or of the array of all matches, written with the indent.
+    /// It is read as leniently as the document was, since comments and trailing commas inside a value are part of its text.</summary>
+    private static string Write(ReadOnlySpan<byte> json, string? indent, bool lenient, Work work)
     {
+        using var input = new MemoryStream(json.ToArray(), false);
         using var output = new MemoryStream();
-        var sink = Json.NewWriter(output, indent);
-        // The text was read once already. Comments and trailing commas in it are there only when
-        // the document was read leniently, so they are passed over here.
-        var reader = new Utf8JsonReader(json, new JsonReaderOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true, MaxDepth = int.MaxValue });
-        while (reader.Read())
-        {
-            sink.Token(ref reader);
-        }
-
-        sink.Finish();
+        JsonEngine.Run(input, Json.NewWriter(output, indent), lenient, defaultMaxDepth: 10000, work);
         return Encoding.UTF8.GetString(output.GetBuffer(), 0, (int)output.Length);
     }
 

@@ -184,7 +184,7 @@ public static class WebMinifier {
     /// An empty type is minified as JavaScript along with the listed types. Any other type is left
     /// as written.
     /// </summary>
-    static bool IsJavaScriptType(string type) => type is "" or "module" or "text/javascript" or "application/javascript"
+    static bool IsJavaScriptType(string? type) => type is null or "" or "module" or "text/javascript" or "application/javascript"
         or "text/ecmascript" or "application/ecmascript" or "application/x-javascript" or "text/jscript"
         or "text/javascript1.5";
 

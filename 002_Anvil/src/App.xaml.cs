@@ -292,10 +292,10 @@ public partial class App : System.Windows.Application
     }
 
     /// Also refreshes what is on screen when the look changed, which is what makes Settings fully live.
-    public static void SaveSettings(bool look = false)
+    public static void SaveSettings(bool applyNow = false)
     {
         Data.SaveSettings(S);
-        if (look)
+        if (applyNow)
         {
             Me.ApplyTheme();
             Me._window?.ApplyLook();

@@ -6,7 +6,7 @@ public static class ToolLibraries
     /// <summary>
     /// The libraries Anvil's own tools are built on, with their licence and where each is used.
     /// </summary>
-    public static readonly (string Name, string Licence, string Used)[] All =
+    public static readonly (string Who, string Licence, string Used)[] All =
     [
         ("YamlDotNet", "MIT", "reading and writing YAML in Convert data"),
         ("Tomlyn", "BSD-2-Clause", "reading TOML in Convert data"),

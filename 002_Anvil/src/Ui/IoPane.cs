@@ -70,7 +70,7 @@ public sealed class IoPane : DockPanel
     public IoPane(string title, bool input)
     {
         IsInput = input;
-        Box = new CodeBox(editable: !input);
+        Box = new CodeBox(readOnly: !input);
 
         LastChildFill = true;
 

@@ -26,8 +26,8 @@ namespace ICSharpCode.AvalonEdit
     {
         readonly LineNumbers _gutter;
 
-        /// <summary>Set while the document is copied into the box, or the box into the document.</summary>
-        bool _syncing;
+        /// <summary>Set while the document is copied into the box, and from a change in the box until the document has it.</summary>
+        bool _toBox, _fromBox;
 
         public TextEditor()
         {
@@ -36,30 +36,30 @@ namespace ICSharpCode.AvalonEdit
             var box = TextArea.Box;
             foreach (var dp in new[] { ForegroundProperty, FontFamilyProperty, FontSizeProperty })
                 box.SetBinding(dp, new System.Windows.Data.Binding(dp.Name) { Source = this });
-            _gutter.SetBinding(FontFamilyProperty, new System.Windows.Data.Binding(nameof(FontFamily)) { Source = this });
-            _gutter.SetBinding(FontSizeProperty, new System.Windows.Data.Binding(nameof(FontSize)) { Source = this });
             box.TextChanged += (_, _) =>
             {
-                if (_syncing) return;
-                _syncing = true;
+                if (_toBox) return;
+                _fromBox = true;
                 Document.Text = box.Text;
-                _syncing = false;
             };
             Document.TextChanged += (_, _) =>
             {
-                if (!_syncing)
+                // The flag is spent at once, so a handler of TextChanged that sets the text again reaches the box.
+                if (_fromBox) _fromBox = false;
+                else
                 {
-                    _syncing = true;
+                    _toBox = true;
                     box.Text = Document.Text;
-                    _syncing = false;
+                    _toBox = false;
                 }
                 _gutter.InvalidateMeasure();
+                _gutter.Redraw();
                 TextArea.TextView.Redraw();
                 TextChanged?.Invoke(this, EventArgs.Empty);
             };
             // Turning undo off and on again is what empties a TextBox's undo history.
             Document.UndoStack.Cleared += () => { box.IsUndoEnabled = false; box.IsUndoEnabled = true; };
-            box.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, _) => { _gutter.InvalidateVisual(); TextArea.TextView.Redraw(); }));
+            box.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, _) => { _gutter.Redraw(); TextArea.TextView.Redraw(); }));
             var dock = new DockPanel();
             DockPanel.SetDock(_gutter, Dock.Left);
             dock.Children.Add(_gutter);
@@ -94,7 +94,7 @@ namespace ICSharpCode.AvalonEdit
             set => _gutter.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        public Brush LineNumbersForeground { get => _gutter.Brush; set { _gutter.Brush = value; _gutter.InvalidateVisual(); } }
+        public Brush LineNumbersForeground { get => _gutter.Brush; set { _gutter.Brush = value; _gutter.Redraw(); } }
 
         public ScrollBarVisibility HorizontalScrollBarVisibility
         {
@@ -147,8 +147,21 @@ namespace ICSharpCode.AvalonEdit
 
             public Brush Brush { get; set; } = Brushes.Gray;
 
-            public static readonly DependencyProperty FontFamilyProperty = System.Windows.Documents.TextElement.FontFamilyProperty.AddOwner(typeof(LineNumbers));
-            public static readonly DependencyProperty FontSizeProperty = System.Windows.Documents.TextElement.FontSizeProperty.AddOwner(typeof(LineNumbers));
+            const FrameworkPropertyMetadataOptions Sized = FrameworkPropertyMetadataOptions.Inherits | FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsRender;
+
+            // Taken from the editor, as text is.
+            public static readonly DependencyProperty FontFamilyProperty = System.Windows.Documents.TextElement.FontFamilyProperty.AddOwner(typeof(LineNumbers), new FrameworkPropertyMetadata(SystemFonts.MessageFontFamily, Sized));
+            public static readonly DependencyProperty FontSizeProperty = System.Windows.Documents.TextElement.FontSizeProperty.AddOwner(typeof(LineNumbers), new FrameworkPropertyMetadata(SystemFonts.MessageFontSize, Sized));
+
+            bool _pending;
+
+            /// <summary>Draws again once the box has laid out its text.</summary>
+            public void Redraw()
+            {
+                if (_pending) return;
+                _pending = true;
+                Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, () => { _pending = false; InvalidateVisual(); });
+            }
 
             FormattedText Number(string text) => new(text, System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
                 new Typeface((FontFamily)GetValue(FontFamilyProperty), FontStyles.Normal, FontWeights.Normal, FontStretches.Normal),
@@ -255,9 +268,17 @@ namespace ICSharpCode.AvalonEdit.Rendering
 
         public IList<IBackgroundRenderer> BackgroundRenderers { get; } = new List<IBackgroundRenderer>();
 
-        public void Redraw() => InvalidateVisual();
+        bool _pending;
 
-        public void InvalidateLayer(KnownLayer layer) => InvalidateVisual();
+        /// <summary>Draws again once the box has laid out its text, which the renderers measure against.</summary>
+        public void Redraw()
+        {
+            if (_pending) return;
+            _pending = true;
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, () => { _pending = false; InvalidateVisual(); });
+        }
+
+        public void InvalidateLayer(KnownLayer layer) => Redraw();
 
         protected override void OnRender(DrawingContext dc)
         {

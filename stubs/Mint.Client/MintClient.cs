@@ -66,13 +66,22 @@ public sealed class MintClient
     public LicenceStatus GetStatus()
     {
         long now = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        if (!File.Exists(TrialFile))
+        long first;
+        try
         {
-            Directory.CreateDirectory(_options.DataDirectory);
-            File.WriteAllText(TrialFile, now.ToString(CultureInfo.InvariantCulture));
+            if (!File.Exists(TrialFile))
+            {
+                Directory.CreateDirectory(_options.DataDirectory);
+                File.WriteAllText(TrialFile, now.ToString(CultureInfo.InvariantCulture));
+            }
+            first = long.Parse(File.ReadAllText(TrialFile).Trim(), CultureInfo.InvariantCulture);
         }
-        long first = long.Parse(File.ReadAllText(TrialFile).Trim(), CultureInfo.InvariantCulture);
-        // A day started counts as used, so the first day of the trial shows TrialDays left.
+        catch (System.Exception ex) when (ex is IOException or System.UnauthorizedAccessException or System.FormatException or System.OverflowException)
+        {
+            // A trial record that cannot be read or made gives no trial.
+            return new LicenceStatus(LicenceState.Expired, "The trial record could not be read.");
+        }
+        // Only whole days passed are used, so the first day of the trial shows TrialDays left.
         long used = System.Math.Max(0, now - first) / 86_400;
         int left = (int)System.Math.Max(0, _options.TrialDays - used);
         return left == 0

@@ -323,4 +323,12 @@ namespace ICSharpCode.AvalonEdit.Highlighting
     {
         string Name { get; }
     }
+
+    /// <summary>The colourings known by name. This plain editor brings none, so every name finds nothing.</summary>
+    public sealed class HighlightingManager
+    {
+        public static HighlightingManager Instance { get; } = new();
+
+        public IHighlightingDefinition? GetDefinition(string name) => null;
+    }
 }

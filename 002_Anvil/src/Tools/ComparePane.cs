@@ -10,7 +10,7 @@ using Anvil.Core;
 using Anvil.Core.Diff;
 using Anvil.Sys;
 using Anvil.Ui;
-using Anvil.Ui.Bits;
+using static Anvil.Ui.Bits;
 using static Anvil.Ui.Kit;
 
 namespace Anvil.Tools;

@@ -15,7 +15,7 @@ using Anvil.Core;
 using Anvil.Core.Regexp;
 using Anvil.Sys;
 using Anvil.Ui;
-using Anvil.Ui.Bits;
+using static Anvil.Ui.Bits;
 
 
 /// <summary>Test a regular expression against sample text: flags, captures, named groups, replacement, piece by piece explanation.</summary>

@@ -254,3 +254,66 @@ public sealed class WelcomeDialog : Dialog
         Loaded += (_, _) => ok.Focus();
     }
 }
+
+/// <summary>A small window in Anvil's own look over the main one: a column of parts, then its buttons on the right.</summary>
+public class Dialog : Window
+{
+    private readonly StackPanel _body = new() { Margin = new Thickness(26, 22, 26, 0) };
+    private readonly StackPanel _buttons = new()
+    {
+        Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(26, 6, 26, 22),
+    };
+
+    public Dialog(string title, double width)
+    {
+        Title = title;
+        Width = width;
+        SizeToContent = SizeToContent.Height;
+        ResizeMode = ResizeMode.NoResize;
+        ShowInTaskbar = false;
+        Background = Kit.Bg;
+        FontFamily = new System.Windows.Media.FontFamily("Segoe UI");
+        var root = new DockPanel();
+        DockPanel.SetDock(_buttons, Dock.Bottom);
+        root.Children.Add(_buttons);
+        root.Children.Add(_body);
+        Content = root;
+        Add(Kit.T(title, 18, bold: true), 12);
+        Bits.ThemedTitleBar(this);
+    }
+
+    /// <summary>Adds a part under the last, with this much space after it.</summary>
+    protected void Add(UIElement part, double space)
+    {
+        if (part is FrameworkElement element) element.Margin = new Thickness(0, 0, 0, space);
+        _body.Children.Add(part);
+    }
+
+    /// <summary>Adds a button to the right-hand row, after those already there.</summary>
+    protected Button AddButton(string text, Action click, bool primary)
+    {
+        var button = Kit.Btn(text, click, primary);
+        button.Margin = new Thickness(8, 0, 0, 0);
+        _buttons.Children.Add(button);
+        return button;
+    }
+
+    /// <summary>Shows the dialog over the owner and waits for it; true when it was closed by saying yes.</summary>
+    public bool Ask(Window? owner)
+    {
+        if (owner is { IsVisible: true }) { Owner = owner; WindowStartupLocation = WindowStartupLocation.CenterOwner; }
+        else WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        return ShowDialog() == true;
+    }
+
+    /// <summary>Asks before something that cannot be undone; Escape or Cancel says no.</summary>
+    public static bool Confirm(Window? owner, string title, string text, string button, bool dangerous)
+    {
+        var dialog = new Dialog(title, 460);
+        dialog.Add(Kit.T(text, 13.5, wrap: true), 14);
+        dialog.AddButton("Cancel", dialog.Close, primary: false).IsCancel = true;
+        var yes = dialog.AddButton(button, () => dialog.DialogResult = true, primary: true);
+        if (dangerous) yes.Background = yes.BorderBrush = Kit.Bad;
+        return dialog.Ask(owner);
+    }
+}

@@ -279,6 +279,8 @@ public class Dialog : Window
         root.Children.Add(_body);
         Content = root;
         Add(Kit.T(title, 18, bold: true), 12);
+        // Escape closes any dialog without saying yes.
+        PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) { e.Handled = true; Close(); } };
         Bits.ThemedTitleBar(this);
     }
 
@@ -311,7 +313,7 @@ public class Dialog : Window
     {
         var dialog = new Dialog(title, 460);
         dialog.Add(Kit.T(text, 13.5, wrap: true), 14);
-        dialog.AddButton("Cancel", dialog.Close, primary: false).IsCancel = true;
+        dialog.AddButton("Cancel", dialog.Close, primary: false);
         var yes = dialog.AddButton(button, () => dialog.DialogResult = true, primary: true);
         if (dangerous) yes.Background = yes.BorderBrush = Kit.Bad;
         return dialog.Ask(owner);

@@ -362,7 +362,7 @@ public sealed class JsonTreeView : DockPanel, IDisposable
             await Task.Delay(180, cts.Token);
             // The search runs off the UI thread, but its results are applied after the await back
             // on the dispatcher context, where the controls can be touched.
-            var r = await Task.Run(() => _tree.Search(q, false, 1000, new(cts.Token)), cts.Token);
+            var r = await Task.Run(() => _tree.Search(q, false, 1000, new(cts.Token, null)), cts.Token);
             // A newer search may have replaced _cts after this one finished its work, so a stale
             // result is dropped rather than overwriting the newer one.
             if (_cts != cts) return;

@@ -67,4 +67,22 @@ public class JsonTests
         Assert.Equal(3, e.Line);
         Assert.Equal(7, e.Column);
     }
+
+    [Fact]
+    public void TreeSearchFindsNamesAndValuesAndOpensTheirBranch()
+    {
+        using var tree = JsonTree.Parse("""{"store":{"name":"Anvil","book":[{"title":"Forge","tags":["craft","metal"]},{"title":"Offline"}]}}""", false, Work.None);
+
+        var store = Assert.Single(tree.Root.Children);
+        Assert.Equal(["$['store']['name']", "$['store']['book']"], store.GetChildren(0, 10).Select(c => c.Path));
+        Assert.Equal(("2 items", 2), (store.Children[1].Preview, store.Children[1].ChildCount));
+
+        var titles = tree.Search("TITLE", false, 1000, Work.None);
+        Assert.Equal(["$['store']['book'][0]['title']", "$['store']['book'][1]['title']"], titles.Hits.Select(h => h.Path));
+        Assert.True(titles.Hits[0].MatchKey);
+        var metal = Assert.Single(tree.Search("metal", false, 1000, Work.None).Hits);
+        Assert.Equal("metal", tree.NodeAt(metal.Route).Value);
+        Assert.Empty(tree.Search("METAL", true, 1000, Work.None).Hits);
+        Assert.True(tree.Search("e", false, 2, Work.None).Truncated);
+    }
 }

@@ -21,7 +21,7 @@ public sealed class TextSegment : ISegment
 }
 
 /// <summary>One line: where it starts, and its length without the line break.</summary>
-public sealed class DocumentLine : ISegment
+public sealed class DocumentLine
 {
     internal DocumentLine(int number, int offset, int length)
     {
@@ -33,7 +33,6 @@ public sealed class DocumentLine : ISegment
     public int LineNumber { get; }
     public int Offset { get; }
     public int Length { get; }
-    public int EndOffset => Offset + Length;
 }
 
 /// <summary>The editor's undo history, which the editor itself keeps.</summary>
@@ -51,8 +50,6 @@ public sealed class TextDocument
 
     /// <summary>Offset of each line's first character; made when first asked for after a change.</summary>
     List<int>? _starts;
-
-    public TextDocument(string text = "") => _text = text;
 
     public event EventHandler? TextChanged;
 

@@ -241,8 +241,8 @@ namespace ICSharpCode.AvalonEdit.Rendering
     using System.Windows.Media;
     using ICSharpCode.AvalonEdit.Document;
 
-    /// <summary>The layers of the view, from the bottom up.</summary>
-    public enum KnownLayer { Background, Selection, Text, Caret }
+    /// <summary>The layers of the view; renderers here draw only under the text.</summary>
+    public enum KnownLayer { Background }
 
     /// <summary>Draws under the text, such as tinted ranges.</summary>
     public interface IBackgroundRenderer
@@ -282,7 +282,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
 
         protected override void OnRender(DrawingContext dc)
         {
-            foreach (var renderer in BackgroundRenderers.OrderBy(r => r.Layer)) renderer.Draw(this, dc);
+            foreach (var renderer in BackgroundRenderers) renderer.Draw(this, dc);
         }
     }
 
@@ -290,7 +290,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
     public static class BackgroundGeometryBuilder
     {
         /// <summary>One rectangle for each row of the range that is in view; a range that takes in a line break reaches a little past the row's end.</summary>
-        public static IEnumerable<Rect> GetRectsForSegment(TextView textView, ISegment segment, bool extendToFullWidthAtLineEnd = false)
+        public static IEnumerable<Rect> GetRectsForSegment(TextView textView, ISegment segment)
         {
             var box = textView.Box;
             int first = box.GetFirstVisibleLineIndex(), last = box.GetLastVisibleLineIndex();
@@ -309,7 +309,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
                 var left = box.GetRectFromCharacterIndex(from);
                 if (left.IsEmpty) continue;
                 double right = shown > from ? box.GetRectFromCharacterIndex(shown - 1, true).Right : left.Left;
-                if (shown < to) right = extendToFullWidthAtLineEnd ? textView.ActualWidth : right + left.Height / 3;
+                if (shown < to) right += left.Height / 3;
                 yield return new Rect(left.Left, left.Top, Math.Max(0, right - left.Left), left.Height);
             }
         }
@@ -321,7 +321,6 @@ namespace ICSharpCode.AvalonEdit.Highlighting
     /// <summary>A language's colouring rules, as the editor is given them.</summary>
     public interface IHighlightingDefinition
     {
-        string Name { get; }
     }
 
     /// <summary>The colourings known by name. This plain editor brings none, so every name finds nothing.</summary>

@@ -82,8 +82,6 @@ public sealed class HomeView : ToolView
 
     public override void Load(string text) => Offer(text);
 
-    public override void Clear() => Offer("");
-
     public override void FocusInput() => _box.Focus();
 
     public override void Closed() => _wait.Stop();

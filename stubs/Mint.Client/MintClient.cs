@@ -81,10 +81,10 @@ public sealed class MintClient
             // A trial record that cannot be read or made gives no trial.
             return new LicenceStatus(LicenceState.Expired, "The trial record could not be read.");
         }
-        // A first run recorded later than now was not made by this client: no trial.
-        if (first > now) return new LicenceStatus(LicenceState.Expired, "The trial record is not valid.");
+        // A first run recorded more than a day after now was not made by this client: no trial.
+        if (first - now > 86_400) return new LicenceStatus(LicenceState.Expired, "The trial record is not valid.");
         // Only whole days passed are used, so the first day of the trial shows TrialDays left.
-        long used = (now - first) / 86_400;
+        long used = System.Math.Max(0, now - first) / 86_400;
         int left = (int)System.Math.Max(0, _options.TrialDays - used);
         return left == 0
             ? new LicenceStatus(LicenceState.Expired, $"The {_options.TrialDays}-day trial has ended.")

@@ -281,6 +281,8 @@ namespace Anvil.Tools
                     return c;
 
                 case Choice ch:
+                    // An id shared by modes may hold a value this mode's choice does not offer.
+                    if (!ch.Options.Any(x => x.Value == (string)_values[o.Id])) _values[o.Id] = Default(o);
                     // The width scales with the longest label and is clamped to 90..300. For
                     // example, a 10-character label gives 10 × 7.4 + 44 = 118.
                     var p = new Picker(Math.Clamp(ch.Options.Max(x => x.Display.Length) * 7.4 + 44, 90, 300));

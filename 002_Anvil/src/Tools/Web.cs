@@ -47,7 +47,7 @@ export default Tool;
         var window = head.Length > 4000 ? head[..4000] : head;
         // Any one of these words or operators marks the text as JavaScript, wherever it appears in
         // the window.
-        var js = Regex.IsMatch(window, @"\b(function|const|let|var|return|import|export|class|=>|async|await)\b|=>|===");
+        var js = Regex.IsMatch(window, @"\b(function|const|let|var(?!\s*\()|return|import|export|class|=>|async|await)\b|=>|===");
         var css = Regex.IsMatch(window, @"(^|[}\s])[.#@:\[\w-][^{};]*\{[^{}]*:[^{}]*[;}]|^\s*[\w-]+\s*:\s*[^;{}]+;", RegexOptions.Multiline);
         // CSS wins only when it matches and no JavaScript marker does; mixed, empty or
         // unrecognised text falls through to JavaScript.

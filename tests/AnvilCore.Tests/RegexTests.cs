@@ -51,4 +51,13 @@ public class RegexTests
         Assert.Equal(RegexStatus.TimedOut, r.Status);
         Assert.Empty(r.Matches);
     }
+
+    [Fact]
+    public void EveryLibraryPatternMatchesItsSample()
+    {
+        foreach (var e in RegexLibrary.All)
+            Assert.NotEmpty(RegexTool.Match(e.Pattern, e.Flags, e.Sample, RegexTool.DefaultTimeout, 1000, Work.None).Matches);
+        Assert.Same(RegexLibrary.All[1], RegexLibrary.Find("iso DATE"));
+        Assert.Null(RegexLibrary.Find("no such pattern"));
+    }
 }

@@ -309,15 +309,15 @@ public sealed class JsonTreeView : DockPanel, IDisposable
         // A lone null child is the unopened placeholder, so nothing is loaded yet; otherwise only
         // rows tagged with a node count, which leaves out the trailing "Show more" row.
         var have = item.Items.Count == 1 && item.Items[0] is null ? 0 : item.Items.OfType<TreeViewItem>().Count(i => i.Tag is JsonTreeNode);
+        upTo = Math.Min(upTo, n.ChildCount);
+        // Covers a repeat expand, or a Reveal asking for a child that is already loaded; nothing
+        // is added, so the existing "Show more" row stays.
+        if (upTo <= have) return;
+
         // The placeholder or an old "Show more" row must go before new children are appended, or
         // it would sit among them or be counted as a child index.
         if (have == 0) item.Items.Clear();
         else if (item.Items[item.Items.Count - 1] is TreeViewItem t && t.Tag is null) item.Items.Remove(t);
-
-        upTo = Math.Min(upTo, n.ChildCount);
-        // Covers a repeat expand, or a Reveal asking for a child that is already loaded; nothing
-        // is added and the existing "Show more" row was already removed only if more will follow.
-        if (upTo <= have) return;
 
         foreach (var c in n.GetChildren(have, upTo - have)) item.Items.Add(Item(c));
 

@@ -117,6 +117,8 @@ public sealed class TimeTool : TextTool
                         (read.UnitWasDetected ? " (worked out from its size)" : "")));
 
                     var r = Result.Facts([new Section("", facts)]);
+                    // The copyable text is the reading in the chosen zone, which "to" reads back.
+                    r.Text = line2.Iso8601Local;
                     if (read.Note.Length > 0) r.Note(read.Note);
                     return r;
                 },

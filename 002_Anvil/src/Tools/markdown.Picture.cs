@@ -16,7 +16,7 @@ public sealed partial class MarkdownPreview
     {
         string url = i.Target.Url;
         string name = string.IsNullOrWhiteSpace(i.Alt) ? url : i.Alt;
-        var image = new Image { Stretch = Stretch.Uniform, StretchDirection = StretchDirection.DownOnly, ToolTip = i.Title ?? name };
+        var image = new Image { Stretch = Stretch.Uniform, StretchDirection = StretchDirection.DownOnly, ToolTip = string.IsNullOrEmpty(i.Title) ? name : i.Title };
         try
         {
             byte[]? bytes = i.Target.Kind == MdTargetKind.Data ? FromData(url)

@@ -169,8 +169,10 @@ public static class Csv
             {
                 if ( j > 0 ) sb.Append( delimiter );
                 // A null cell is written as empty.
-                AppendCell( sb, row[ j ] ?? "", delimiter, false );
+                // A lone empty cell is quoted so the row is not read back as a blank line.
+                AppendCell( sb, row[ j ] ?? "", delimiter, row.Count == 1 && string.IsNullOrEmpty( row[ j ] ) );
             }
+            if ( row.Count == 0 ) sb.Append( "\"\"" );
             // Every row, the last included, ends with newLine.
             sb.Append( newLine );
         }

@@ -342,11 +342,11 @@ public static class TextDiff
             {
                 while (to < rows.Count && rows[to].Kind != DiffKind.Same) to++;
                 var next = to;
-                while (next < rows.Count && rows[next].Kind == DiffKind.Same && next - to <= 2 * context) next++;
-                if (next >= rows.Count || rows[next].Kind == DiffKind.Same || next - to > 2 * context) break;
+                while (next < rows.Count && rows[next].Kind == DiffKind.Same && next - to <= 2L * context) next++;
+                if (next >= rows.Count || rows[next].Kind == DiffKind.Same || next - to > 2L * context) break;
                 to = next;
             }
-            var last = Math.Min(rows.Count, to + context);
+            var last = (int)Math.Min(rows.Count, (long)to + context);
             var l1 = 0; var r1 = 0; var lc = 0; var rc = 0;
             {
                 for (var i = from; i < last; i++)

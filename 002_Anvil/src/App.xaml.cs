@@ -192,7 +192,7 @@ public partial class App : System.Windows.Application
             {
                 // One instance at a time: each request is read on its own connection, then the
                 // pipe is made again for the next.
-                using var pipe = new System.IO.Pipes.NamedPipeServerStream(name, System.IO.Pipes.PipeDirection.In, 1,
+                using var pipe = new System.IO.Pipes.NamedPipeServerStream(name + "." + System.Diagnostics.Process.GetCurrentProcess().SessionId, System.IO.Pipes.PipeDirection.In, 1,
                     System.IO.Pipes.PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.CurrentUserOnly);
                 pipe.WaitForConnection();
                 using var read = new System.IO.StreamReader(pipe);
@@ -218,7 +218,7 @@ public partial class App : System.Windows.Application
     {
         try
         {
-            using var pipe = new System.IO.Pipes.NamedPipeClientStream(".", name, System.IO.Pipes.PipeDirection.Out,
+            using var pipe = new System.IO.Pipes.NamedPipeClientStream(".", name + "." + System.Diagnostics.Process.GetCurrentProcess().SessionId, System.IO.Pipes.PipeDirection.Out,
                 System.IO.Pipes.PipeOptions.CurrentUserOnly);
             // Waits up to 2 seconds for the running copy to open its pipe; after that the request
             // is lost.

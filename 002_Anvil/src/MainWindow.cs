@@ -339,7 +339,7 @@ public sealed class MainWindow : Window
         else if (hasKey && key == Key.S) which = "save";
         else if (hasCS && key == Key.C) which = "copy";
         else if (hasKey && key == Key.L) which = "clear";
-        else if (hasKey && key == Key.Enter) which = "run";
+        else if (hasKey && key == Key.Enter && !_search.IsKeyboardFocusWithin) which = "run";
         else if (hasCS && key == Key.X) which = "swap";
         else if (hasKey && key == Key.D) { e.Handled = true; ToggleFavourite(); return; }
 

@@ -261,6 +261,10 @@ public sealed class HexViewPane : ToolView
         {
             if (_cts == cts) _status.Text = "Search stopped.";
         }
+        catch (ObjectDisposedException) when (_cts != cts)
+        {
+            // The view was closed or replaced while this search still read it; the result is dropped.
+        }
         catch (InputException problem)
         {
             Say(problem.Message);

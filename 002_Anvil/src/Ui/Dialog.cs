@@ -66,7 +66,7 @@ public sealed class SettingsPage : PageBase
         {
             if (!Dialog.Confirm(Window.GetWindow(this), "Clear everything?",
                     "Every open tab is closed with whatever is in it, all saved history is deleted and the list of recently used tools is emptied. Favourites and settings are kept.",
-                    "Clear everything", dangerous: false)) return;
+                    "Clear everything", dangerous: true)) return;
             App.ClearEverything();
             Shown();
             Kit.Say(_wipeNote, "Done. Every tab was closed and all history was deleted.");

@@ -243,7 +243,7 @@ public sealed class IoPane : DockPanel
                 return;
             }
             // The read and the conversion run on a background thread.
-            SetStatus($"Reading {Size(info.Length)}…");
+            _status.Text = $"Reading {Size(info.Length)}…";
             // The await resumes on the UI thread, so the Set calls below touch controls safely. IO
             // errors from the background read land in the filter below.
             var (small, big) = await System.Threading.Tasks.Task.Run(() => ReadText(path));
@@ -254,6 +254,7 @@ public sealed class IoPane : DockPanel
         {
             // A file that vanishes or is locked between the check and the read ends up here.
             ShowError("That file could not be read. It may be in use by another program, or you may not have permission.");
+            UpdateStatus();
         }
     }
 

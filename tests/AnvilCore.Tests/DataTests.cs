@@ -59,6 +59,15 @@ public class DataTests
     }
 
     [Fact]
+    public void CsvKeepsARowWhoseOnlyCellIsEmpty()
+    {
+        var csv = Convert("""[{"a":1},{},{"a":2}]""", DataFormat.Json, DataFormat.Csv);
+
+        Assert.Equal("a\r\n1\r\n\"\"\r\n2\r\n", csv.Text);
+        Assert.Equal("[\n  {\n    \"a\": 1\n  },\n  {\n    \"a\": \"\"\n  },\n  {\n    \"a\": 2\n  }\n]", Convert(csv.Text, DataFormat.Csv, DataFormat.Json).Text);
+    }
+
+    [Fact]
     public void XmlFormatAndMinify()
     {
         const string xml = "<?xml version=\"1.0\"?><list><item id=\"1\">a</item><!-- c --><item/></list>";

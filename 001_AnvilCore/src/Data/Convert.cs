@@ -423,6 +423,7 @@ public static partial class Converter
 		{
 			foreach (DataNode row in records)
 			{
+				int start = sb.Length;
 				for (int i = 0; i < row.Items.Count; i++)
 				{
 					if (i > 0)
@@ -430,6 +431,12 @@ public static partial class Converter
 						sb.Append(d);
 					}
 					WriteCell(row.Items[i], sb, d, ref lists, ref special);
+				}
+				// A row that came out empty is written as "", so it is not read back as a blank line
+				// and dropped.
+				if (sb.Length == start)
+				{
+					sb.Append("\"\"");
 				}
 				sb.Append("\r\n");
 			}
@@ -531,6 +538,7 @@ public static partial class Converter
 				{
 					gaps = true;
 				}
+				int start = sb.Length;
 				for (int i = 0; i < columns.Count; i++)
 				{
 					if (i > 0)
@@ -543,6 +551,10 @@ public static partial class Converter
 					{
 						WriteCell(v, sb, d, ref lists, ref special);
 					}
+				}
+				if (columns.Count > 0 && sb.Length == start)
+				{
+					sb.Append("\"\"");
 				}
 				sb.Append("\r\n");
 			}

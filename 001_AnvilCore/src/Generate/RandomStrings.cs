@@ -1,147 +1,179 @@
 namespace Anvil.Core.Generate;
 
+using System.Numerics;
+using System.Text;
+
 /// <summary>
-/// Where the random bytes come from, kept separate from using them so that the arithmetic can be tested with a source that
-/// gives the same bytes every time, which the operating system's never does.
+/// Makes random strings out of a chosen set of characters.
 /// </summary>
-public interface IRandomSource
+public static class RandomStrings
 {
-    /// <summary>Fills a span with bytes that nothing else could have predicted.</summary>
-    /// <param name="buffer">The span to fill.</param>
-    void Fill(Span<byte> buffer);
+	public const string LowerSet = "abcdefghijklmnopqrstuvwxyz";
+	public const string UpperSet = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
+	public const string DigitSet = "0123456789";
+	public const string SymbolSet = "!\"#$%&'()*+,-./:;<=>?@[\\]^_`{|}~";
+	public const string LookAlikes = "Il1|O0o";
+	public const int MaxLength = 10_000;
+	public const int MaxCount = 100_000;
+
+	/// <summary>The source there is when no other is given: the operating system's secure one.</summary>
+	public static IRandomSource DefaultSource => SecureRandomSource.Instance;
+
+	/// <summary>
+	/// Turns the options into what is needed, checking as it goes.
+	/// </summary>
+	static Plan Build(RandomStringOptions o)
+	{
+		ArgumentNullException.ThrowIfNull(o);
+		if (o.Length < 1)
+			throw new InputException($"The length must be at least 1; {o.Length} was asked for.", 0, 0);
+		if (o.Length > MaxLength)
+			throw new InputException($"The length can be at most {MaxLength}; {o.Length} was asked for.", 0, 0);
+		List<HashSet<string>> sets = [];
+		List<string> pool = [];
+		HashSet<string> seen = new(StringComparer.Ordinal);
+		void Add(string characters, string name)
+		{
+			HashSet<string> set = new(StringComparer.Ordinal);
+			// Characters are whole ones. A half of a character would be a thing the program cannot print as it
+			// stands, so it is not quietly allowed to come back later as half of something else.
+			for (int i = 0; i < characters.Length; i++)
+			{
+				// This fails on a lone surrogate; the reported position counts from 1.
+				if (!Rune.TryGetRuneAt(characters, i, out Rune rune))
+					throw new InputException($"The custom characters include half of a surrogate pair at position {i + 1}, " +
+						"which is not a complete character.", 1, i + 1);
+				string text = rune.ToString();
+				// This skips the low surrogate just read as part of the rune.
+				i += rune.Utf16SequenceLength - 1;
+				// Look-alikes are taken out of the custom characters too.
+				if (o.ExcludeLookAlikes && LookAlikes.Contains(text, StringComparison.Ordinal))
+					continue;
+				set.Add(text);
+				// The pool lists each character once across all sets, while each set keeps its own
+				// copy, so one character can satisfy several sets.
+				if (seen.Add(text))
+					pool.Add(text);
+			}
+			if (set.Count == 0)
+				throw new InputException($"Nothing is left of the {name} once the look-alike characters are taken out. " +
+					"Add other characters or allow look-alikes.", 0, 0);
+			sets.Add(set);
+		}
+		if (o.Lower) Add(LowerSet, "lower-case letters");
+		if (o.Upper) Add(UpperSet, "upper-case letters");
+		if (o.Digits) Add(DigitSet, "digits");
+		if (o.Symbols) Add(SymbolSet, "symbols");
+		if (!string.IsNullOrEmpty(o.Custom)) Add(o.Custom, "custom characters");
+		if (sets.Count == 0)
+			throw new InputException("Choose at least one kind of character (letters, digits, symbols or your own set).", 0, 0);
+		// Without this, the redraw in Generate could never finish when the chosen sets share no
+		// characters.
+		if (o.RequireEachSet && o.Length < sets.Count)
+			throw new InputException($"A length of {o.Length} is too short to hold one character from each of the " +
+				$"{sets.Count} chosen sets. Make it at least {sets.Count}, or do not insist on every set.", 0, 0);
+		return new Plan(sets, pool);
+	}
+
+	sealed record Plan(List<HashSet<string>> Sets, List<string> Pool);
+
+	/// <summary>
+	/// The characters which would be chosen from.
+	/// </summary>
+	/// <remarks>
+	/// A character which is in more than one chosen set is only listed once.
+	/// </remarks>
+	public static IReadOnlyList<string> Alphabet(RandomStringOptions options) => Build(options).Pool;
+
+	/// <summary>
+	/// Makes the strings.
+	/// </summary>
+	/// <param name="options">The string to be made; how.</param>
+	/// <param name="random">The source, or the system's own one if it is not given.</param>
+	public static string[] Generate(RandomStringOptions options, int count = 1, IRandomSource? random = null,
+			Work? work = null)
+	{
+		Plan plan = Build(options);
+		if (count < 1 || count > MaxCount)
+			throw new InputException($"The number to generate must be between 1 and {MaxCount}; {count} was asked for.", 0, 0);
+		work ??= Work.None;
+		RandomReader reader = new(random ?? DefaultSource);
+		var results = new string[count];
+		// One buffer of picks is reused for every string.
+		string[] picked = new string[options.Length];
+		StringBuilder builder = new(options.Length);
+		// With one set, every draw already holds it, so the check is skipped.
+		bool demand = options.RequireEachSet && plan.Sets.Count > 1;
+		for (int i = 0; i < count; i++)
+		{
+			// Progress is reported once every 256 strings.
+			if ((i & 0xFF) == 0)
+				work.Report(i, count);
+			do
+			{
+				// Each character is picked from the whole list of what has been asked for, not one set at a time,
+				// so that every character is as likely as every other.
+				work.Check();
+				for (int j = 0; j < picked.Length; j++)
+					picked[j] = plan.Pool[reader.Below(plan.Pool.Count)];
+			}
+			// Requiring every set means drawing again until each set is present, not placing one of each at
+			// chosen positions, which would make the result less even.
+			while (demand && !HasEverySet(picked, plan.Sets));
+			builder.Clear();
+			foreach (string piece in picked)
+				builder.Append(piece);
+			results[i] = builder.ToString();
+		}
+		work.Report(1d);
+		return results;
+	}
+
+	static bool HasEverySet(string[] picks, List<HashSet<string>> sets)
+	{
+		foreach (HashSet<string> set in sets)
+		{
+			bool found = false;
+			foreach (string pick in picks)
+				if (set.Contains(pick)) { found = true; break; }
+			if (!found) return false;
+		}
+		return true;
+	}
+
+	/// <summary>
+	/// How many bits of randomness one of the strings has: the base-two logarithm of how many strings could
+	/// come out.
+	/// </summary>
+	/// <remarks>
+	/// When every set is required, the strings which miss a set are not counted.
+	/// </remarks>
+	public static double EntropyBits(RandomStringOptions options)
+	{
+		Plan plan = Build(options);
+		int length = options.Length;
+		int distinct = plan.Pool.Count;
+		if (!options.RequireEachSet || plan.Sets.Count == 1)
+			return length * Math.Log2(distinct);
+		// Inclusion-exclusion: how many of the strings there could be contain every set.
+		BigInteger count = BigInteger.Zero;
+		int sets = plan.Sets.Count;
+		// Inclusion-exclusion over every subset of the chosen sets: each term counts the strings
+		// that avoid all sets in the mask, added for even subsets and taken away for odd ones.
+		// With at most five sets this is 32 rounds. For lower case and digits at length 2: 36^2 -
+		// 10^2 - 26^2 + 0^2 = 520.
+		for (int mask = 0; mask < (1 << sets); mask++)
+		{
+			HashSet<string> union = new(StringComparer.Ordinal);
+			int size = 0;
+			for (int i = 0; i < sets; i++)
+				if ((mask & (1 << i)) != 0) { union.UnionWith(plan.Sets[i]); size++; }
+			// Mask zero leaves nothing out, so its term is every possible string, distinct^length.
+			BigInteger term = BigInteger.Pow(distinct - union.Count, length);
+			count += size % 2 == 0 ? term : -term;
+		}
+		// The count can be far beyond a double (95^10000), so the natural log is taken on the
+		// BigInteger and turned into base two.
+		return count.IsZero ? 0 : BigInteger.Log(count) / Math.Log(2);
+	}
 }
-
-/// <summary>
-/// The operating system's random bytes, which are what make a password or a key worth something at all.
-/// </summary>
-/// <remarks>
-/// A clock, a process id and a globally unique identifier all look random and are none of them, so anything generated with
-/// them is the same again on the next machine or the day after; this is the one source anvil uses for anything that has to
-/// be a secret.
-/// </remarks>
-public sealed class SecureRandomSource : IRandomSource
-{
-    private SecureRandomSource() { }
-
-    /// <summary>
-    /// The operating system's source, returned for everything that does not bring its own and is shared, since asking for a
-    /// source has no state.
-    /// </summary>
-    public static readonly SecureRandomSource Instance = new();
-
-    /// <summary>
-    /// Asks the operating system for unpredictable bytes.
-    /// </summary>
-    /// <param name="buffer">The span to fill; it is filled whole.</param>
-    public void Fill(Span<byte> buffer) => System.Security.Cryptography.RandomNumberGenerator.Fill(buffer);
-}
-
-/// <summary>
-/// Unpredictable numbers handed out in order, taken from bytes gathered in bulk so that asking for many of them costs one
-/// trip to the system rather than one apiece.
-/// </summary>
-/// <remarks>
-/// The rule this exists for: <c>next() % count</c> is biased, and a password that leans towards the start of its alphabet
-/// is a weaker password, so every number here is rejected and redrawn until it falls where nothing is less likely than
-/// anything else.
-/// </remarks>
-internal sealed class RandomReader
-{
-    /// <summary>Where the bytes come from.</summary>
-    private readonly IRandomSource _source;
-
-    /// <summary>
-    /// Kept because they are handed out in turn rather than one at a time, since going to the system for each of them is
-    /// the slow part by a long way.
-    /// </summary>
-    private readonly byte[] _buffer;
-
-    /// <summary>How far into the buffer has been handed out, where 4096 means it has to be filled again.</summary>
-    private int _used;
-
-    /// <summary>
-    /// A reader over a source, defaulting to the system's because that is always what is wanted outside a test.
-    /// </summary>
-    /// <param name="source">Where the bytes come from, or <c>null</c> to use the system's.</param>
-    public RandomReader(IRandomSource? source)
-    {
-        _source = source ?? SecureRandomSource.Instance;
-        _buffer = new byte[4096];
-        // Starting fully spent means the first request fills the buffer, not the constructor.
-        _used = _buffer.Length;
-    }
-
-    /// <summary>
-    /// Hands out the next bytes, refilling from the source only when the buffer has run out.
-    /// </summary>
-    /// <param name="destination">Where to put them; it is filled whole, whatever its size.</param>
-    public void Fill(Span<byte> destination)
-    {
-        while (destination.Length > 0)
-        {
-            // The buffer is refilled only when it is fully spent, so no byte is ever handed out
-            // twice and none is skipped.
-            if (_used == _buffer.Length) { _source.Fill(_buffer); _used = 0; }
-            // A request larger than the buffer is served across several refills by this loop.
-            int take = Math.Min(destination.Length, _buffer.Length - _used);
-            _buffer.AsSpan(_used, take).CopyTo(destination);
-            _used += take;
-            destination = destination[take..];
-        }
-    }
-
-    /// <summary>
-    /// Four bytes as a number, the usual way here of turning the source's bytes into a number to take a remainder of.
-    /// </summary>
-    /// <returns>An unsigned number anywhere in its range.</returns>
-    public uint NextUInt32()
-    {
-        Span<byte> four = stackalloc byte[4];
-        Fill(four);
-        // Byte order only has to be fixed so that a test source gives the same numbers on every
-        // machine; any order is equally uniform.
-        return System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(four);
-    }
-
-    /// <summary>
-    /// A number from zero below <paramref name="count"/>, fairly, which is this class's reason for existing at all.
-    /// </summary>
-    /// <param name="count">How many there are to choose from.</param>
-    /// <returns>One of them, and never a remainder from an unfair corner of the number's range.</returns>
-    public int Below(int count)
-    {
-        // Zero would make the remainder a division by zero, and a negative count turned to uint
-        // would be a huge range.
-        if (count <= 0) { throw new ArgumentOutOfRangeException(nameof(count)); }
-        uint range = (uint)count;
-        // The threshold is 2^32 mod count, so for count 10 it is 6; the values 0 to 5 are dropped,
-        // and the 4294967290 left divide evenly into ten.
-        uint threshold = (uint)(4294967296ul % range);
-        uint n;
-        // At most count − 1 values out of 2^32 are rejected, so a redraw is rare even when count
-        // is large.
-        do { n = NextUInt32(); } while (n < threshold);
-        return (int)(n % range);
-    }
-}
-
-/// <summary>
-/// What a generated string may be drawn from, and how long it is, defaulting to 16 characters of letters and digits.
-/// </summary>
-/// <param name="Length">How many characters it is.</param>
-/// <param name="Lower">The letters that are lower case.</param>
-/// <param name="Upper">The letters that are upper case.</param>
-/// <param name="Digits">The ten digits.</param>
-/// <param name="Symbols">The punctuation.</param>
-/// <param name="Custom">Characters to draw from instead.</param>
-/// <param name="ExcludeLookAlikes">Letters and digits that are easy to mistake for one another, taken out of the draw.</param>
-/// <param name="RequireEachSet">At least one character from each chosen set.</param>
-public sealed record RandomStringOptions(
-    int Length = 16,
-    bool Lower = true,
-    bool Upper = true,
-    bool Digits = true,
-    bool Symbols = false,
-    string Custom = "",
-    bool ExcludeLookAlikes = false,
-    bool RequireEachSet = true);

@@ -99,10 +99,10 @@ public partial class App : System.Windows.Application
         {
             // --paste wins over --tool, and --tool over --tray; with none of them the running copy
             // is simply asked to show itself.
-            string ask = System.Linq.Enumerable.Contains((System.Collections.Generic.IEnumerable<string>)e.Args, "--paste")
+            string ask = System.Linq.Enumerable.Contains(e.Args, "--paste")
                 ? "paste"
                 : Program.Arg(e.Args, "--tool") is string tool ? "tool:" + tool
-                : System.Linq.Enumerable.Contains((System.Collections.Generic.IEnumerable<string>)e.Args, "--tray")
+                : System.Linq.Enumerable.Contains(e.Args, "--tray")
                     ? ""
                     : "show";
             // A start for the tray asks nothing of the running copy.
@@ -134,7 +134,7 @@ public partial class App : System.Windows.Application
         }
         ApplyTheme();
         Microsoft.Win32.SystemEvents.UserPreferenceChanged += (_, _) =>
-            Dispatcher.BeginInvoke((System.Action)ApplyTheme);
+            Dispatcher.BeginInvoke(ApplyTheme);
 
         Keys = new Hotkeys();
         Keys.Pressed += (_, _) => Ask("paste");
@@ -159,23 +159,23 @@ public partial class App : System.Windows.Application
         _timer.Start();
 
         // The welcome window is a dialog and waits with no time limit, so it runs only once the window is up.
-        if (!(System.Linq.Enumerable.Contains((System.Collections.Generic.IEnumerable<string>)e.Args, "--tray") && S.Tray))
+        if (!(System.Linq.Enumerable.Contains(e.Args, "--tray") && S.Tray))
         {
-            string ask = System.Linq.Enumerable.Contains((System.Collections.Generic.IEnumerable<string>)e.Args, "--paste")
+            string ask = System.Linq.Enumerable.Contains(e.Args, "--paste")
                 ? "paste"
                 : Program.Arg(e.Args, "--tool") is string tool ? "tool:" + tool : "show";
             // Loaded priority lets start-up finish before the window opens and the welcome dialog
             // blocks.
-            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, (System.Action)(() =>
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, () =>
             {
                 Ask(ask);
                 if (System.Environment.GetEnvironmentVariable("ANVIL_PERF") == "1")
                 {
-                    Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, (System.Action)(() =>
-                        Anvil.Sys.Log.Write($"Start-up: window ready {System.Diagnostics.Stopwatch.GetElapsedTime(StartedAt).TotalMilliseconds:0} ms after the process began; {System.Environment.WorkingSet / (1024 * 1024)} MB in use.")));
+                    Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, () =>
+                        Anvil.Sys.Log.Write($"Start-up: window ready {System.Diagnostics.Stopwatch.GetElapsedTime(StartedAt).TotalMilliseconds:0} ms after the process began; {System.Environment.WorkingSet / (1024 * 1024)} MB in use."));
                 }
                 Welcome();
-            }));
+            });
         }
 
         // One check at launch, then again every 6 hours while it stays.
@@ -203,7 +203,7 @@ public partial class App : System.Windows.Application
                 {
                     // The listener runs on a background thread, so the request is handed to the UI
                     // thread before it touches the window.
-                    Dispatcher.BeginInvoke((System.Action)(() => Ask(ask)));
+                    Dispatcher.BeginInvoke(() => Ask(ask));
                 }
             }
             catch (System.Exception)
@@ -504,8 +504,7 @@ public partial class App : System.Windows.Application
     /// The window, made on first use without showing it.
     public static MainWindow Main()
     {
-        var app = Me;
-        return app._window ??= new MainWindow();
+        return Me._window ??= new MainWindow();
     }
 
     void SetupTray()

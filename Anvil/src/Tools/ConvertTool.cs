@@ -70,7 +70,7 @@ public sealed class ConvertTool : TextTool
 		// What was worked out, so that "↔" puts it the other way round.
 		var last = "json";
 
-		Spec spec = new()
+		return new()
 		{
 			Sample = "{\"store\":{\"name\":\"Anvil Books\",\"open\":true,\"book\":[{\"title\":\"Forging Ahead\",\"price\":12.5,\"tags\":[\"craft\",\"metal\"]},{\"title\":\"Offline First\",\"price\":8,\"tags\":[]}],\"owner\":null}}",
 			Modes =
@@ -130,7 +130,5 @@ public sealed class ConvertTool : TextTool
 				}
 			]
 		};
-
-		return spec;
 	}
 }

@@ -459,7 +459,7 @@ public sealed class RegexPane : ToolView {
     RegexPartKind.Repeat or RegexPartKind.Alternation or RegexPartKind.Group => Kit.Violet,
     RegexPartKind.Escape => Kit.Urgent,
     RegexPartKind.Comment => Kit.Faint,
-    _ => (Brush)Kit.Fg,
+    _ => Kit.Fg,
   };
 
   public override void Load(string text) { this._text.SetText(text); this.Schedule(0); }

@@ -140,13 +140,13 @@ public sealed class IoPane : DockPanel
         Children.Add(_preview);
 
         // When there is a file instead of text, this is shown and the box is hidden.
-        var names = Kit.T("", 12.5, null, false, false);
+        _fileText = Kit.T("", 12.5, null, false, false);
         var reset = Kit.Link("Remove", () => { FilePath = null; ShowFileChip(); Changed?.Invoke(); }, 12.5);
         reset.Margin = new Thickness(14, 0, 0, 0);
         var row = new StackPanel { Orientation = Orientation.Horizontal };
         row.Children.Add(Bits.Glyph("\uE8A5", 14));
-        names.Margin = new Thickness(10, 0, 0, 0);
-        row.Children.Add(names); row.Children.Add(reset);
+        _fileText.Margin = new Thickness(10, 0, 0, 0);
+        row.Children.Add(_fileText); row.Children.Add(reset);
         _fileChip = new Border
         {
             Background = Kit.Panel2, CornerRadius = new CornerRadius(6),
@@ -157,7 +157,6 @@ public sealed class IoPane : DockPanel
         // set.
         DockPanel.SetDock(_fileChip, Dock.Top);
         Children.Add(_fileChip);
-        _fileText = names;
 
         _body = new Border { Child = Box };
         // The body is added last, so with LastChildFill it takes all the space the docked parts

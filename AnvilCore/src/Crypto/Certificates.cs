@@ -138,7 +138,7 @@ public static class Certificates
             AsnDecoder.ReadSequence(der, AsnEncodingRules.BER, out var contentOffset, out var contentLength, out _);
             var inside = der[contentOffset..(contentOffset + contentLength)];
             if (Asn1Tag.Decode(inside, out _) != Asn1Tag.Sequence) { return false; }
-            AsnDecoder.ReadEncodedValue(inside, AsnEncodingRules.BER, out _, out var inner, out var total);
+            AsnDecoder.ReadEncodedValue(inside, AsnEncodingRules.BER, out _, out _, out var total);
             // The tag of the element just after the first inner value is decoded. An inner value
             // with nothing after it makes this throw, and that counts as not a certificate.
             return Asn1Tag.Decode(inside[total..], out _) == Asn1Tag.Sequence;

@@ -73,8 +73,7 @@ public static partial class Converter
 		switch (from)
 		{
 			case DataFormat.Json:
-				(DataNode data, JsonReport report) = DataNodeJson.Parse(text, options.JsonLenient, false, work);
-				root = data;
+				(root, JsonReport report) = DataNodeJson.Parse(text, options.JsonLenient, false, work);
 				if (report.Comments > 0)
 				{
 					notes.Add(report.Comments == 1 ? "1 comment in the JSON was lost." : $"{report.Comments:N0} comments in the JSON were lost.");

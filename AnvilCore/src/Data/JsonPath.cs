@@ -96,9 +96,8 @@ public static class JsonPath
     private static IEnumerable<PathNode> Nodes(PathQuery query, PathNode start, JsonElement root, Work work)
     {
         IEnumerable<PathNode> nodes = [start];
-        foreach (var segment in query.Segments)
+        foreach (var seg in query.Segments)
         {
-            var seg = segment;
             nodes = seg.Descendant
                 ? nodes.SelectMany(n => Descendants(n, work)).SelectMany(d => Select(seg, d, root, work))
                 : nodes.SelectMany(n => Select(seg, n, root, work));

@@ -670,9 +670,8 @@ public static class Xml
     /// </summary>
     internal static InputException Friendly(XmlException e)
     {
-        string raw = e.Message;
         // The position is reported separately.
-        string message = Regex.Replace(raw, @"\s*Line \d+, position \d+\.\s*$", "").Trim();
+        string message = Regex.Replace(e.Message, @"\s*Line \d+, position \d+\.\s*$", "").Trim();
 
         bool Has(string part) =>
             message.Contains(part, StringComparison.OrdinalIgnoreCase);

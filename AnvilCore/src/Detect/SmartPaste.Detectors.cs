@@ -45,7 +45,7 @@ public static partial class SmartPaste
 
         // The claims of a JWT are a JSON object. A signed payload of anything else is JWS, not a JWT.
         var claims = DecodePart(payload);
-        bool json = claims.Length > 0 && claims[0] == (byte)'{' && ValidJson(claims, lenient: false);
+        bool json = claims.Length > 0 && claims[0] == '{' && ValidJson(claims, lenient: false);
         string signed = alg == "none" ? "unsigned"
             : alg.Length > 0 ? "signed with " + alg : "signed";
         list.Add(json

@@ -83,8 +83,7 @@ public static class JsonCompare
             // The parser counts lines from 0, while the reported line counts from 1.
             int line = (int)(e.LineNumber ?? 0) + 1;
             int column = Column(json, line, e.BytePositionInLine ?? 0);
-            string msg = Plain(e.Message);
-            throw new InputException($"{who} is not valid JSON: {msg}", line, column, e);
+            throw new InputException($"{who} is not valid JSON: {Plain(e.Message)}", line, column, e);
         }
     }
 

@@ -513,7 +513,7 @@ public static class QuotedStrings
                         long v = s.Hex(1, 16, at, "\\x", "one or more");
                         if (v > 255)
                             throw s.Fail(at, $"The escape at position {at + 1} gives a value larger than one byte (FF). In C, \\x takes every hexadecimal digit that follows; end the string and start a new one to stop it.");
-                        s.Byte((int)v, at);
+                        s.Byte(v, at);
                         return;
                     }
                     case 'u': s.CodePoint(s.Hex(4, 4, at, "\\u", "exactly four"), at); return;

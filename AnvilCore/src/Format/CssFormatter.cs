@@ -24,7 +24,7 @@ public static class CssFormatter
     /// stops the run.</summary>
     internal static string Minify(string css, bool keepImportantComments, Work work, List<string> notes, int lineOffset = 0)
     {
-        int Line(int at) => InputException.Locate(css.AsSpan(), at).Item1 + lineOffset;
+        int Line(int at) => InputException.Locate(css.AsSpan(), at).Line + lineOffset;
 
         var run = new Run(css, new CssFormatOptions(), work, minify: true, keepImportant: keepImportantComments);
         var result = run.Go();

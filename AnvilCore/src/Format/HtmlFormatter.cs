@@ -607,8 +607,8 @@ namespace Anvil.Core.Format
 								if (name is "svg" or "math") svgDepth = Math.Max(0, svgDepth - 1);
 								// A template close tag breaks only after itself, and br, select,
 								// datalist and template start tags break only before themselves.
-								node.Left = (byte)(block || name == "template" ? Block : Inline);
-								node.Right = (byte)(block || name is "select" or "datalist" or "template" ? Block : Inline);
+								node.Left = block || name == "template" ? Block : Inline;
+								node.Right = block || name is "select" or "datalist" or "template" ? Block : Inline;
 								if (name == "template") node.Left = Inline;
 								if (framing) node.Left = node.Right = Through;
 							}
@@ -621,7 +621,7 @@ namespace Anvil.Core.Format
 								// The raw body runs through its close tag, or to the end of input if there is none.
 								int end = close < 0 ? -1 : ParseTag(close, out _, out _, out _, null);
 								node.End = end < 0 ? _n : end;
-								node.Left = node.Right = (byte)(name is "script" or "style" or "title" or "noembed" or "noframes" ? Through : block ? Block : Inline);
+								node.Left = node.Right = name is "script" or "style" or "title" or "noembed" or "noframes" ? Through : block ? Block : Inline;
 							}
 							else
 							{
@@ -633,8 +633,8 @@ namespace Anvil.Core.Format
 								}
 								else
 								{
-									node.Right = (byte)(block ? Block : Inline);
-									node.Left = (byte)(block || name is "br" or "select" or "datalist" or "template" ? Block : Inline);
+									node.Right = block ? Block : Inline;
+									node.Left = block || name is "br" or "select" or "datalist" or "template" ? Block : Inline;
 								}
 							}
 							nodes.Add(node);

@@ -455,7 +455,7 @@ public static class SqlFormatter
                 if ((i & 1023) == 0)
                 {
                     _work.Check();
-                    _work.Report(0.5 + (double)i * 0.5 / _toks.Count);
+                    _work.Report(0.5 + i * 0.5 / _toks.Count);
                 }
                 var t = _toks[i];
                 if (t.IsComment)

@@ -455,7 +455,7 @@ public static class Uuids
                     "can be at most 7 (anything more does not fit in 128 bits).", line: 1, column: 1);
             }
 
-            normalised[i] = (char)c;
+            normalised[i] = c;
             // The first digit has already been limited to 3 bits, so 26 shifts of 5 bits never
             // drop set bits from the 128-bit value.
             value = (value << 5) | (uint)digit;

@@ -496,7 +496,7 @@ public static class Cron
                 // A wall time that falls in the skipped hour is moved past the change. With a star
                 // in the hour field the other hours already cover that span, so the moved copy is
                 // dropped instead of doubling up.
-                put = TimeZones.Around(local, zone).Item3;
+                put = TimeZones.Around(local, zone).Moment;
                 later = hourStar;
             }
             else if (zone.IsAmbiguousTime(local))

@@ -408,10 +408,10 @@ public static class HexText
                     // Each UTF-16 code unit goes in as it stands, so surrogate pairs are written
                     // out as two units with no validation.
                     bytes.Add((byte)c);
-                    bytes.Add((byte)((int)c >> 8));
+                    bytes.Add((byte)(c >> 8));
                     break;
                 case HexTextEncoding.Utf16BE:
-                    bytes.Add((byte)((int)c >> 8));
+                    bytes.Add((byte)(c >> 8));
                     bytes.Add((byte)c);
                     break;
                 case HexTextEncoding.Utf8:

@@ -732,7 +732,7 @@ public sealed class MainWindow : Window
         }));
         if (on)
         {
-            var hist = App.Data.History(tool.Id, 30);
+            var hist = App.Data.History(tool.Id, Db.HistoryPerTool);
             items.Add((hist.Count == 0 ? "Nothing remembered yet" : "Earlier inputs", null));
             foreach (var h in hist)
             {

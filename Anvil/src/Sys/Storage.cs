@@ -175,7 +175,7 @@ public sealed class Db : IDisposable
     }
 
     /// <summary>Newest first. Decryption happens here, never when a row is listed.</summary>
-    public List<HistoryItem> History(string tool, int count = 30)
+    public List<HistoryItem> History(string tool, int count = HistoryPerTool)
     {
         // The BLOB column comes back as a byte array, which is what Unprotect takes.
         var rows = Query("SELECT id, at, data FROM history WHERE tool=$t ORDER BY id DESC LIMIT $n", r => (r.GetInt64(0), r.GetInt64(1), (byte[])r[2]), ("$t", tool), ("$n", count));

@@ -50,7 +50,7 @@ public sealed class Args
 
     /// The input classed by size alone: a held `LargeText`, or a file past the large size.
     public bool IsLarge => _large is not null
-        || (FilePath is not null && new FileInfo(FilePath).Length > 1_500_000L);
+        || (FilePath is not null && new FileInfo(FilePath).Length > CodeBox.EditorLimit);
 
     /// Whether the input came through empty, a file on disk counting as not.
     public bool IsEmpty => FilePath is null

@@ -266,8 +266,8 @@ public sealed class RandomTool : TextTool
                 Id = "make", Label = "Generate", Input = InputKind.None, OutputTitle = "Generated",
                 Options =
                 [
-                    new IntOpt("length", "Length", 20, 1, 10_000),
-                    new IntOpt("count", "How many", 5, 1, 100_000),
+                    new IntOpt("length", "Length", 20, 1, RandomStrings.MaxLength),
+                    new IntOpt("count", "How many", 5, 1, RandomStrings.MaxCount),
                     new Flag("lower", "a-z", true),
                     new Flag("upper", "A-Z", true),
                     new Flag("digits", "0-9", true),
@@ -316,7 +316,7 @@ public sealed class LoremTool : TextTool
                 Options =
                 [
                     new Choice("unit", "Make", [("paragraphs", "Paragraphs"), ("sentences", "Sentences"), ("words", "Words")]),
-                    new IntOpt("count", "How many", 3, 1, 100_000),
+                    new IntOpt("count", "How many", 3, 1, LoremIpsum.MaxCount),
                     new Flag("classic", "Start with \"Lorem ipsum dolor sit amet\"", true),
                     new IntOpt("seed", "Variation", 1, 0, 1_000_000),
                 ],

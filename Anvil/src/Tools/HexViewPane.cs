@@ -250,7 +250,7 @@ public sealed class HexViewPane : ToolView
         });
         try
         {
-            var found = await Task.Run(() => view.Find(pattern, from, direction, true, new Work(cts.Token, progress), 1048576), cts.Token);
+            var found = await Task.Run(() => view.Find(pattern, from, direction, true, new Work(cts.Token, progress), HexView.DefaultBufferSize), cts.Token);
             // A newer search or Closed took over while this one ran, so its result is dropped
             // rather than moving the selection.
             if (_cts != cts) return;

@@ -337,10 +337,10 @@ public sealed class RegexPane : ToolView {
     Exception? error = null;
     try {
       (found, replaced) = await Task.Run(() => {
-        var f = RegexTool.Match(pattern, flags, text, RegexTool.DefaultTimeout, 1000, work);
+        var f = RegexTool.Match(pattern, flags, text, RegexTool.DefaultTimeout, RegexTool.DefaultMaxMatches, work);
         // The replacement is only worked out while the Replace page is open and only after a clean
         // match, so a timed out or broken pattern is not run a second time.
-        var r = tab == "replace" && f.Status == RegexStatus.Completed ? RegexTool.Replace(pattern, flags, text, replacement, RegexTool.DefaultTimeout, 1000, work) : null;
+        var r = tab == "replace" && f.Status == RegexStatus.Completed ? RegexTool.Replace(pattern, flags, text, replacement, RegexTool.DefaultTimeout, RegexTool.DefaultMaxMatches, work) : null;
         return (f, r);
       }, cts.Token);
     }

@@ -480,10 +480,10 @@ namespace Anvil.Tools
                     var r = mode.Run(arg);
                     // Big output is turned into its large form here, off the UI thread,
                     // so the view does not have to hold it as one string.
-                    if (r.Utf8 != null && r.Utf8Length > 1_500_000)
+                    if (r.Utf8 != null && r.Utf8Length > CodeBox.EditorLimit)
                         r.Large = new LargeText(r.Utf8, r.Utf8Length);
                     else if (r.Utf8 == null && r.View == null && r.Sections == null
-                             && r.Text is { } t && t.Length > 1_500_000)
+                             && r.Text is { } t && t.Length > CodeBox.EditorLimit)
                         r.Large = LargeText.From(t);
                     return r;
                 }, cts.Token);
@@ -605,7 +605,7 @@ namespace Anvil.Tools
 
         /// <summary>The input to save for history, or null when there is nothing worth keeping.</summary>
         public override string? CurrentInput
-            => _in.FilePath == null && !_in.Box.IsLarge && _in.Box.Length is > 0 and <= 65536
+            => _in.FilePath == null && !_in.Box.IsLarge && _in.Box.Length is > 0 and <= Db.HistoryMaxChars
                 ? _in.Text : null;
 
         /// <summary>The two sides, for tools that embed this one's screen (base64/image).</summary>

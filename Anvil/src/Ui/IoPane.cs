@@ -280,7 +280,7 @@ public sealed class IoPane : DockPanel
         if (!utf16Le && !utf16Be && System.Text.Unicode.Utf8.IsValid(whole))
         {
             // Large valid UTF-8 is kept as bytes, without decoding.
-            if (whole.Length > 1_500_000)
+            if (whole.Length > CodeBox.EditorLimit)
                 return utf8Bom ? (null, new(whole[3..], whole.Length - 3)) : (null, new(whole, whole.Length));
             // The BOM's three bytes are skipped so they never reach the text.
             return (Encoding.UTF8.GetString(whole, utf8Bom ? 3 : 0, whole.Length - (utf8Bom ? 3 : 0)), null);
@@ -299,7 +299,7 @@ public sealed class IoPane : DockPanel
         }
         // For decoded text the 1,500,000 limit counts characters, not bytes as in the UTF-8 branch
         // above.
-        return text.Length > 1_500_000 ? (null, LargeText.From(text)) : (text, null);
+        return text.Length > CodeBox.EditorLimit ? (null, LargeText.From(text)) : (text, null);
     }
 
     private void ShowFileChip()

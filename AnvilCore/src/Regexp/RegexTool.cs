@@ -59,7 +59,7 @@ public static class RegexTool
         if (RegexExplainer.NestsTooDeeply(pattern, flags))
         {
             throw new InputException(
-                $"The pattern has brackets nested more than {250} deep, which is more than Anvil will run.",
+                $"The pattern has brackets nested more than {RegexExplainer.MaxNesting} deep, which is more than Anvil will run.",
                 0, 0);
         }
         try

@@ -728,7 +728,7 @@ public sealed class HexView : IDisposable
     /// the edge of each so that a match that straddles the boundary between two reads is still
     /// found. The buffer is always at least twice as long as the pattern.
     /// </remarks>
-    public long Find(HexPattern pattern, long from = 0, HexDirection direction = HexDirection.Forward, bool wrap = false, Work? work = null, int bufferSize = 1 << 20)
+    public long Find(HexPattern pattern, long from = 0, HexDirection direction = HexDirection.Forward, bool wrap = false, Work? work = null, int bufferSize = DefaultBufferSize)
     {
         ArgumentNullException.ThrowIfNull(pattern);
         if (from < 0)

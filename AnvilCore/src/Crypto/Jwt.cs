@@ -366,17 +366,17 @@ public static class Jwt
             // itself out. The last part runs to the end of the token, so a token ending in a dot
             // yields an empty signature.
             int to = part < 2 ? dots[part + 1] - 1 : token.Length;
-            string text2 = token[from..to];
+            string partText = token[from..to];
 
             // A part may legitimately be empty only for an unsigned token, whose
             // signature part is empty after its dot, and that is judged later from
             // the header rather than rejected here blind.
-            if (text2.Length == 0 && part < 2)
+            if (partText.Length == 0 && part < 2)
                 throw At(text, origins, from, $"The {PartNames[part]} of the token is empty.");
 
-            for (int i = 0; i < text2.Length; i++)
+            for (int i = 0; i < partText.Length; i++)
             {
-                char c = text2[i];
+                char c = partText[i];
                 // '=' is let through here, and whether the padding is in the right place is left
                 // to Base64Codec.Decode. Any failure from it becomes the length-or-padding message
                 // below.
@@ -388,7 +388,7 @@ public static class Jwt
 
             try
             {
-                decoded[part] = Base64Codec.Decode(text2);
+                decoded[part] = Base64Codec.Decode(partText);
             }
             catch (InputException)
             {
@@ -454,8 +454,8 @@ public static class Jwt
         // An index past the last kept character, such as the start of an empty signature part
         // after a trailing dot, is reported at the end of the original text.
         int at = cleanedIndex < origins.Count ? origins[cleanedIndex] : original.Length;
-        (int at_line, int at_column) = InputException.Locate(original, at);
-        return new(message, at_line, at_column);
+        (int line, int column) = InputException.Locate(original, at);
+        return new(message, line, column);
     }
 
     // ------------------------------------------------------------------

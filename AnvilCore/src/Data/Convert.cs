@@ -484,10 +484,10 @@ public static partial class Converter
 
 			List<List<DataNode?>> rows = new(records.Count);
 			bool mixed = false;
-			long i0 = 0;
+			long recordsSeen = 0;
 			foreach (DataNode rec in records)
 			{
-				if ((++i0 & 1023) == 0)
+				if ((++recordsSeen & 1023) == 0)
 				{
 					work.Check();
 				}

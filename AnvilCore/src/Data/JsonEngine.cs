@@ -47,8 +47,8 @@ internal static class JsonEngine
         int  held       = 0;                                // bytes of the current buffer in use
         int  depth      = 0;
         int  maxDepthSeen = 0;
-        int  queue      = 0;
-        int  lenientFinds = 0;
+        int  trailingCommas = 0;
+        int  comments = 0;
         int  duplicates = 0;
         long base_      = 0;
         long lastScan   = 0;                                // how far token positions have been traced
@@ -96,7 +96,7 @@ internal static class JsonEngine
                         switch (type)
                         {
                             case JsonTokenType.Comment:
-                                lenientFinds++;
+                                comments++;
                                 // A comma written before a comment is hidden from the next token's
                                 // gap, so it is remembered here in case a structure closes next.
                                 if (GapHasComma(buf, lastScan - base_, tokenAt)) commaOwed = true;
@@ -122,7 +122,7 @@ internal static class JsonEngine
                                 // The bytes between the last value and the closing bracket hold a
                                 // comma only when the list ends in a trailing comma. The reader
                                 // accepted it only because lenient mode is on.
-                                if (lenient && (commaOwed || GapHasComma(buf, lastScan - base_, tokenAt))) queue++;
+                                if (lenient && (commaOwed || GapHasComma(buf, lastScan - base_, tokenAt))) trailingCommas++;
                                 // The parser rejects unbalanced closings before they arrive here,
                                 // so depth never goes below zero.
                                 depth--;
@@ -229,20 +229,20 @@ internal static class JsonEngine
         // says how many were left out.
         if (duplicates > warnings.Count)
             warnings.Add(new JsonWarning($"{duplicates - MaxDuplicateWarnings:N0} more duplicate names are not listed.", 0, 0));
-        if (lenientFinds > 0)
+        if (comments > 0)
             warnings.Add(new JsonWarning(
-                Plural(lenientFinds, "comment") + (enforceSourceLimits
+                Plural(comments, "comment") + (enforceSourceLimits
                     ? " left out of the output."            // comments were removed
                     : " accepted. Comments are not part of standard JSON."),
                 0, 0));
-        if (queue > 0)
-            warnings.Add(new JsonWarning(Plural(queue, "trailing comma") + (enforceSourceLimits
+        if (trailingCommas > 0)
+            warnings.Add(new JsonWarning(Plural(trailingCommas, "trailing comma") + (enforceSourceLimits
                     ? " left out of the output."
                     : " accepted. Trailing commas are not part of standard JSON."), 0, 0));
 
         work.Report(1);
         return new JsonReport(rootKind, valueCount, maxDepthSeen, base_,
-                              lenientFinds, queue, duplicates, warnings);
+                              comments, trailingCommas, duplicates, warnings);
     }
 
     private static bool GapHasComma(byte[] buf, long from, int to)

@@ -44,7 +44,7 @@ internal static class XmlData
             if (empty) return attributes ?? new DataNode { Kind = DataKind.Null };
 
             StringBuilder? text = null;
-            bool hadElements = false, hadChild = false;
+            bool hadText = false, hadChild = false;
             Dictionary<string, int>? seen = null;
             string? previous = null;
 
@@ -65,7 +65,7 @@ internal static class XmlData
                         }
                         // This is set only by Text and CDATA nodes, so whitespace between child
                         // elements alone never makes the element mixed.
-                        if (hadElements)
+                        if (hadText)
                         {
                             mixed = true;
                             // The text pieces, with the whitespace between them, are joined and
@@ -109,13 +109,13 @@ internal static class XmlData
                         break;
 
                     case XmlNodeType.Text:
-                        hadElements = true;
+                        hadText = true;
                         (text ??= new StringBuilder()).Append(r.Value);
                         break;
 
                     case XmlNodeType.CDATA:
                         cdata = true;
-                        hadElements = true;
+                        hadText = true;
                         (text ??= new StringBuilder()).Append(r.Value);
                         break;
 

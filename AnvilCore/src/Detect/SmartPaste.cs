@@ -740,21 +740,21 @@ public static partial class SmartPaste
             // Groups of exactly two characters each look more like a network card address
             // than like IPv6, so such a text is only a weak guess.
             int colons = 0, groupRun = 0;
-            bool oneColon = true;
+            bool twoCharGroups = true;
             foreach (var c in address)
             {
-                // oneColon stays true only when every group is exactly two characters, as in
+                // twoCharGroups stays true only when every group is exactly two characters, as in
                 // "00:1a:2b:3c:4d:5e".
-                if (c == ':') { colons++; if (groupRun != 2) oneColon = false; groupRun = 0; }
+                if (c == ':') { colons++; if (groupRun != 2) twoCharGroups = false; groupRun = 0; }
                 else if (IsHex(c) || c == '.') groupRun++;
                 else return;
             }
-            if (groupRun != 2) oneColon = false;
+            if (groupRun != 2) twoCharGroups = false;
             // At least two colons are needed, and IPAddress.TryParse has the final say on IPv6.
             if (colons < 2) return;
             if (!System.Net.IPAddress.TryParse(address, out var ip6)
                 || ip6.AddressFamily != System.Net.Sockets.AddressFamily.InterNetworkV6) return;
-            list.Add(new Candidate(PasteKind.IpAddress, "subnet", oneColon ? 0.45 : 0.9,
+            list.Add(new Candidate(PasteKind.IpAddress, "subnet", twoCharGroups ? 0.45 : 0.9,
                 prefix >= 0 ? "IPv6 subnet (CIDR)" : "IPv6 address"));
             return;
         }
@@ -782,7 +782,7 @@ public static partial class SmartPaste
         // (plain prose, for instance) is not one just because it has spaces in it.
         int fields = 0;
         bool inField = false, anyDigitOrWord = false;
-        bool stepOnly = true;
+        bool plainFieldsOnly = true;
 
         foreach (var c in s)
         {
@@ -791,9 +791,9 @@ public static partial class SmartPaste
             // not add empty fields.
             if (!inField) { fields++; inField = true; }
 
-            if (c is '*' or '/' or '?' or '@') { anyDigitOrWord = true; stepOnly = false; continue; }
+            if (c is '*' or '/' or '?' or '@') { anyDigitOrWord = true; plainFieldsOnly = false; continue; }
             if (IsDigit(c)) { anyDigitOrWord = true; continue; }
-            if (c is ',' or '-') { stepOnly = false; continue; }
+            if (c is ',' or '-') { plainFieldsOnly = false; continue; }
             if (IsAsciiLetter(c)) continue; // a day or month name, or a cron letter
             return;
         }
@@ -817,7 +817,7 @@ public static partial class SmartPaste
 
         // Plain numbers and names alone could be many things, so such a line is only a
         // weak guess; any cron punctuation makes it a firm one.
-        list.Add(new Candidate(PasteKind.Cron, "cron", stepOnly ? 0.5 : 0.92, note));
+        list.Add(new Candidate(PasteKind.Cron, "cron", plainFieldsOnly ? 0.5 : 0.92, note));
     }
 
     // Hex text
@@ -840,21 +840,20 @@ public static partial class SmartPaste
             // Token-like text must be one even run of hex digits with at least one letter;
             // digits alone are more likely a number.
             if (s.Length < 4 || s.Length % 2 != 0) return;
-            // Lower-case hex letters are above 'F', so hasF marks an upper-case letter and
-            // hasAboveF a lower-case one.
-            bool hasLetter = false, hasDigit = false, hasF = false, hasAboveF = false;
+            // Lower-case hex letters are above 'F'.
+            bool hasLetter = false, hasDigit = false, hasUpper = false, hasLower = false;
             foreach (var c in s)
             {
                 if (!IsHex(c)) return;
                 if (IsDigit(c)) hasDigit = true;
-                else { hasLetter = true; if (c <= 'F') hasF = true; else hasAboveF = true; }
+                else { hasLetter = true; if (c <= 'F') hasUpper = true; else hasLower = true; }
             }
             if (!hasLetter) return;
             // For example, "deadbeef" (no digits, 8 long) scores 0.55, and 32 characters with
             // digits score 0.85.
             double confidence = !hasDigit ? (s.Length < 8 ? 0.35 : s.Length == 8 ? 0.55 : 0.7)
                 : s.Length >= 16 ? 0.85 : 0.75;
-            if (hasF && hasAboveF) confidence -= 0.2; // Case mixed within hex; bytes are usually one case.
+            if (hasUpper && hasLower) confidence -= 0.2; // Case mixed within hex; bytes are usually one case.
             int bytes = s.Length / 2;
             list.Add(new Candidate(PasteKind.Hex, "hex", confidence,
                 $"Hex string ({bytes} bytes{HashHint(bytes)})"));
@@ -1015,10 +1014,10 @@ public static partial class SmartPaste
             i += at;
             // A word boundary is anything that is not a letter, a digit or '_'. A match inside a
             // longer word is skipped, and the search goes on from the next character.
-            bool lr = i == 0 || !(char.IsLetterOrDigit(text[i - 1]) || text[i - 1] == '_');
+            bool boundaryBefore = i == 0 || !(char.IsLetterOrDigit(text[i - 1]) || text[i - 1] == '_');
             int j = i + word.Length;
-            bool rr = j == text.Length || !(char.IsLetterOrDigit(text[j]) || text[j] == '_');
-            if (lr && rr) return true;
+            bool boundaryAfter = j == text.Length || !(char.IsLetterOrDigit(text[j]) || text[j] == '_');
+            if (boundaryBefore && boundaryAfter) return true;
             at = i + 1;
         }
     }

@@ -37,10 +37,10 @@ public static class JsonCompare
             // if writing fails.
             w.Compare("$", l.RootElement, r.RootElement);
             work.Report(0.6);
-            string lt = w.Write(l.RootElement);
-            string lr = w.Write(r.RootElement);
+            string leftText = w.Write(l.RootElement);
+            string rightText = w.Write(r.RootElement);
             work.Report(1);
-            return new(w.Differences, lt, lr);
+            return new(w.Differences, leftText, rightText);
         }
         catch (InvalidOperationException e)
         {

@@ -91,7 +91,7 @@ internal sealed class Myers
         // forward step; when even, only during the backward step.
         bool odd = ((kf - kb) & 1) != 0;
 
-        int fLo = kf, fHi = kf, bLo2 = kb, bHi2 = kb;
+        int fLo = kf, fHi = kf, backLo = kb, backHi = kb;
         vf[kf + off] = aLo;
         vb[kb + off] = aHi;
 
@@ -110,14 +110,14 @@ internal sealed class Myers
                 int y = x - k;
                 while (x < aHi && y < bHi && a[x] == b[y]) { x++; y++; }
                 vf[k + off] = x;
-                if (odd && bLo2 <= k && k <= bHi2 && vb[k + off] <= x)
+                if (odd && backLo <= k && k <= backHi && vb[k + off] <= x)
                     return (x, y);
             }
 
-            if (bLo2 > kMin) vb[--bLo2 - 1 + off] = int.MaxValue; else bLo2++;
-            if (bHi2 < kMax) vb[++bHi2 + 1 + off] = int.MaxValue; else bHi2--;
+            if (backLo > kMin) vb[--backLo - 1 + off] = int.MaxValue; else backLo++;
+            if (backHi < kMax) vb[++backHi + 1 + off] = int.MaxValue; else backHi--;
 
-            for (int k = bHi2; k >= bLo2; k -= 2)
+            for (int k = backHi; k >= backLo; k -= 2)
             {
                 int x = (vb[k - 1 + off] < vb[k + 1 + off]) ? vb[k - 1 + off] : vb[k + 1 + off] - 1;
                 int y = x - k;
@@ -141,7 +141,7 @@ internal sealed class Myers
                     // splits the range.
                     if (progress > best && (x != aHi || y != bHi)) { best = progress; bx = x; by = y; }
                 }
-                for (int k = bHi2; k >= bLo2; k -= 2)
+                for (int k = backHi; k >= backLo; k -= 2)
                 {
                     int x = vb[k + off], y = x - k;
                     if (x < aLo || x > aHi || y < bLo || y > bHi) continue;

@@ -68,10 +68,10 @@ public static class TextDiff
         var onRight = new bool[next];
         foreach (var id in A) onLeft[id] = true;
         foreach (var id in B) onRight[id] = true;
-        var keepL = new bool[A.Length];
-        var keepR = new bool[B.Length];
-        (var a, var mapA) = Keep(A, onRight, keepL);
-        (var b, var mapB) = Keep(B, onLeft, keepR);
+        var changedL = new bool[A.Length];
+        var changedR = new bool[B.Length];
+        (var a, var mapA) = Keep(A, onRight, changedL);
+        (var b, var mapB) = Keep(B, onLeft, changedR);
 
         // Only lines that occur on both sides can matter to the middle.
         var chL = new bool[a.Length];
@@ -79,10 +79,10 @@ public static class TextDiff
         // Myers only sees lines that occur on both sides, which shortens its input; its change
         // flags are mapped back to the original positions through mapA and mapB.
         var exact = Myers.Run(a, b, chL, chR, work);
-        // After this, keepL and keepR are true for every line that is not part of the common
+        // After this, changedL and changedR are true for every line that is not part of the common
         // sequence: both the lines missing from the other side and those Myers marked as changed.
-        for (var i = 0; i < a.Length; i++) if (chL[i]) keepL[mapA[i]] = true;
-        for (var i = 0; i < b.Length; i++) if (chR[i]) keepR[mapB[i]] = true;
+        for (var i = 0; i < a.Length; i++) if (chL[i]) changedL[mapA[i]] = true;
+        for (var i = 0; i < b.Length; i++) if (chR[i]) changedR[mapB[i]] = true;
         work.Report(0.8);
 
         // Walk both lists in order; lines only on one side are added or removed, and between two
@@ -97,7 +97,7 @@ public static class TextDiff
             if ((rows.Count & 0x3FF) == 0) { work.Check(); work.Report(0.8 + 0.2 * (i0 + j0) / Math.Max(1, A.Length + B.Length)); }
             // A line unflagged on both sides is matched to its partner in the common sequence, so
             // the two cursors advance together.
-            if (i0 < A.Length && j0 < B.Length && !keepL[i0] && !keepR[j0])
+            if (i0 < A.Length && j0 < B.Length && !changedL[i0] && !changedR[j0])
             {
                 rows.Add(new DiffRow(DiffKind.Same, i0 + 1, j0 + 1, l[i0], r[j0], NoSpans, NoSpans, le[i0], re[j0]));
                 same++; i0++; j0++;
@@ -107,8 +107,8 @@ public static class TextDiff
             // end of the text.
             var i1 = i0;
             var j1 = j0;
-            while (i1 < A.Length && keepL[i1]) i1++;
-            while (j1 < B.Length && keepR[j1]) j1++;
+            while (i1 < A.Length && changedL[i1]) i1++;
+            while (j1 < B.Length && changedR[j1]) j1++;
             // Flagged lines are paired in order as Changed: with 3 left and 1 right, one Changed
             // row is followed by 2 Removed rows.
             var paired = Math.Min(i1 - i0, j1 - j0);
@@ -201,10 +201,10 @@ public static class TextDiff
     // Which pieces changed on each side, as one flat span list per side.
     private static (IReadOnlyList<DiffSpan> Left, IReadOnlyList<DiffSpan> Right) InlineSpans(string left, string right, DiffOptions o, Work work)
     {
-        var pieces = Pieces(left, o);
-        var pieces2 = Pieces(right, o);
+        var leftPieces = Pieces(left, o);
+        var rightPieces = Pieces(right, o);
         // Above the piece cap the line is highlighted whole rather than running an inline diff.
-        if (pieces.Count + pieces2.Count > MaxInlinePieces) return (Whole(left, o), Whole(right, o));
+        if (leftPieces.Count + rightPieces.Count > MaxInlinePieces) return (Whole(left, o), Whole(right, o));
         var ids = new Dictionary<string, int>(StringComparer.Ordinal);
         int[] Ids(string line, List<DiffSpan> p)
         {
@@ -220,12 +220,12 @@ public static class TextDiff
             }
             return numbers;
         }
-        var li = Ids(left, pieces);
-        var ri = Ids(right, pieces2);
-        var kept2 = new bool[li.Length];
-        var kept3 = new bool[ri.Length];
-        Myers.Run(li, ri, kept2, kept3, work);
-        return (Merge(pieces, kept2), Merge(pieces2, kept3));
+        var li = Ids(left, leftPieces);
+        var ri = Ids(right, rightPieces);
+        var changedLeft = new bool[li.Length];
+        var changedRight = new bool[ri.Length];
+        Myers.Run(li, ri, changedLeft, changedRight, work);
+        return (Merge(leftPieces, changedLeft), Merge(rightPieces, changedRight));
 
         static IReadOnlyList<DiffSpan> Merge(List<DiffSpan> pieces, bool[] changed)
         {

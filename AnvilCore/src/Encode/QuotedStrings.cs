@@ -26,15 +26,15 @@ public static class QuotedStrings
         if (language == QuoteLanguage.Sql) return "'" + text.Replace("'", "''") + "'";
         if (language == QuoteLanguage.PowerShell)
         {
-            var sql = new StringBuilder(text.Length + 2).Append('\'');
+            var quoted = new StringBuilder(text.Length + 2).Append('\'');
             foreach (char c in text)
             {
-                sql.Append(c);
+                quoted.Append(c);
                 // PowerShell treats the typographic single quotes as quote marks too, so each one
                 // is doubled just like '. For example, it’s becomes 'it’’s'.
-                if (IsPsSingleQuote(c)) sql.Append(c);
+                if (IsPsSingleQuote(c)) quoted.Append(c);
             }
-            return sql.Append('\'').ToString();
+            return quoted.Append('\'').ToString();
         }
         if (language == QuoteLanguage.Bash) return EscapeBash(text);
 
@@ -262,13 +262,13 @@ public static class QuotedStrings
         if (open is null) { scan.Pos = 0; scan.End = literal.Length; } // no marks: read all of it
         else { scan.Pos = at + open.Length; scan.End = end; }
 
-        int start2 = at;
+        int literalStart = at;
         while (true)
         {
             bool closed = ReadBody(scan, language, open, raw);
             if (open is null) break; // no marks: read to the end
             if (!closed)
-                throw scan.Fail(start2, $"The string that opens at position {start2 + 1} is never closed. It needs a closing {open} at the end.");
+                throw scan.Fail(literalStart, $"The string that opens at position {literalStart + 1} is never closed. It needs a closing {open} at the end.");
             // Only C joins adjacent literals. For every other language the loop stops after one
             // string.
             if (language != QuoteLanguage.C) break;
@@ -280,7 +280,7 @@ public static class QuotedStrings
             // A run of literals ends at the first non-space character that is not a quote. Any
             // such text is then reported as trailing.
             if (!At(literal, t, end, '"')) break;
-            start2 = t;
+            literalStart = t;
             scan.Pos = t + 1;
         }
 
@@ -487,11 +487,11 @@ public static class QuotedStrings
                 if (c is >= '0' and <= '7')
                 {
                     s.Pos = at + 1;
-                    int digits = s.Pos;
+                    int digitsStart = s.Pos;
                     int value = s.Octal(3);
                     // Go octal escapes must be exactly three digits. \12 fails, and so does \400
                     // because 256 is above a byte.
-                    if (s.Pos - digits != 3 || value > 255)
+                    if (s.Pos - digitsStart != 3 || value > 255)
                         throw s.Fail(at, $"The octal escape at position {at + 1} must be exactly three digits and no more than \\377.");
                     s.Byte(value, at);
                     return;

@@ -710,13 +710,11 @@ public static class CssFormatter
 
             var buf = new StringBuilder(text.Length + 16);
             var bracket = 0;
-            // The loop variable is a position in the text, not a nesting depth; `bracket` keeps
-            // the nesting.
-            for (var depth = 0; depth < text.Length; depth++)
+            for (var i = 0; i < text.Length; i++)
             {
-                var c = text[depth];
+                var c = text[i];
                 buf.Append(c);
-                if (mask[depth] is not 'T') continue;
+                if (mask[i] is not 'T') continue;
 
                 if (c is '(' or '[')
                 {
@@ -732,12 +730,12 @@ public static class CssFormatter
 
                 // A comma inside `:is(a, b)` or `[x=","]`, or a comma that ends the text, never
                 // splits the line.
-                if (c != ',' || bracket != 0 || depth + 1 >= text.Length) continue;
+                if (c != ',' || bracket != 0 || i + 1 >= text.Length) continue;
 
                 // The one space after the comma is skipped, so the next selector starts at the
                 // indent rather than after a space.
-                if (mask[depth + 1] is 'S')
-                    depth++;
+                if (mask[i + 1] is 'S')
+                    i++;
 
                 buf.Append(_nl);
                 // Later selectors are indented to the block's own depth, to line up with the first

@@ -117,7 +117,7 @@ namespace Anvil.Core.Format
 				for (int i = 0; i < n; i++)
 				{
 					Node o = nodes[i];
-					if (o.Kind != K.Open || o.Left != Block || o.Right != Block
+					if (o.Kind != NodeKind.Open || o.Left != Block || o.Right != Block
 						|| o.SelfClosing || VoidTags.Contains(o.Name)) continue;
 					int size = 0, scan = n - 1;
 					for (int j = i + 1; j < n; j++)
@@ -125,8 +125,8 @@ namespace Anvil.Core.Format
 						Node t = nodes[j];
 						// A matching close tag preceded by a line break keeps the block in block
 						// layout; otherwise the block runs through that close tag.
-						if (t.Kind == K.Close && t.Name == o.Name) { scan = t.Nl > 0 ? -1 : j; break; }
-						if ((t.Kind <= K.Comment) || t.Left != Block && t.Right != Block) // text, verbatim, comment, inline tags
+						if (t.Kind == NodeKind.Close && t.Name == o.Name) { scan = t.Nl > 0 ? -1 : j; break; }
+						if ((t.Kind <= NodeKind.Comment) || t.Left != Block && t.Right != Block) // text, verbatim, comment, inline tags
 						{
 							// Each gap of whitespace counts as one character: `<p>a <b>bc</b></p>`
 							// counts 1 for "a", then 1 plus 3 for the space and `<b>`, and so on
@@ -142,8 +142,8 @@ namespace Anvil.Core.Format
 						scan = -1;
 						// Another block's close tag ends the flat run just before itself; scan is
 						// j - 1, so that close tag gets its normal break.
-						if (t.Kind == K.Close) { scan = j - 1; break; }
-						if (t.Kind != K.Open && t.Kind != K.Raw) break;
+						if (t.Kind == NodeKind.Close) { scan = j - 1; break; }
+						if (t.Kind != NodeKind.Open && t.Kind != NodeKind.Raw) break;
 						open.Clear();
 						open.Add(o.Name);
 						// The trial stack holds only this block, so an empty stack afterwards
@@ -173,8 +173,8 @@ namespace Anvil.Core.Format
 					// An opening tag takes the level left after its implied end tags, a close tag the level of
 					// the element it closes.
 					int level = stack.Count, popAt = -1;
-					if (node.Kind == K.Open || node.Kind == K.Raw) { ImpliedEnd(stack, node.Name); level = stack.Count; }
-					else if (node.Kind == K.Close) { popAt = FindOpen(stack, node.Name); if (popAt >= 0) level = popAt; }
+					if (node.Kind == NodeKind.Open || node.Kind == NodeKind.Raw) { ImpliedEnd(stack, node.Name); level = stack.Count; }
+					else if (node.Kind == NodeKind.Close) { popAt = FindOpen(stack, node.Name); if (popAt >= 0) level = popAt; }
 					level = Math.Min(level, MaxLevel);
 					if (i > 0)
 					{
@@ -184,7 +184,7 @@ namespace Anvil.Core.Format
 						Node previous = nodes[i - 1];
 						// An open tag followed at once by its own close tag stays on one line, as
 						// `<div></div>`.
-						bool hug = previous.Kind == K.Open && node.Kind == K.Close && previous.Name == node.Name;
+						bool hug = previous.Kind == NodeKind.Open && node.Kind == NodeKind.Close && previous.Name == node.Name;
 						// With whitespace in the source, a break is kept wherever the source had
 						// one, even in ReindentOnly mode; with no whitespace, a break is added
 						// only in full layout and never between a hugging pair, because adding
@@ -204,15 +204,15 @@ namespace Anvil.Core.Format
 					}
 					switch (node.Kind)
 					{
-						case K.Text: WriteText(sb, node, level); break;
-						case K.Open: case K.Close: WriteTag(sb, node.Start, level); break;
-						case K.Raw:
+						case NodeKind.Text: WriteText(sb, node, level); break;
+						case NodeKind.Open: case NodeKind.Close: WriteTag(sb, node.Start, level); break;
+						case NodeKind.Raw:
 							WriteTag(sb, node.Start, level);
 							sb.Append(_s, node.TagEnd, node.End - node.TagEnd);
 							break;
 						default: sb.Append(_s, node.Start, node.End - node.Start); break;
 					}
-					if (node.Kind == K.Open && !node.SelfClosing && !VoidTags.Contains(node.Name))
+					if (node.Kind == NodeKind.Open && !node.SelfClosing && !VoidTags.Contains(node.Name))
 						stack.Add(node.Name);
 					else if (popAt >= 0)
 						stack.RemoveRange(popAt, stack.Count - popAt); // drop the names of any children left open
@@ -249,7 +249,7 @@ namespace Anvil.Core.Format
 				for (; bodyStart > 0 && IsFrameOrHead(nodes[bodyStart - 1], true); bodyStart--) { }
 				StringBuilder sb = new StringBuilder(_n);
 				bool spaceBefore = false, breakBefore = false;
-				int stackTop = -1; // the last token written, for a close tag to hug
+				int lastWritten = -1; // the last token written, for a close tag to hug
 				for (int i = 0; i < n; i++)
 				{
 					if ((i & 255) == 0)
@@ -262,46 +262,46 @@ namespace Anvil.Core.Format
 					// Conditional comments (`<!--[`), `<!--!` and `<!--<![` are always kept; when
 					// a comment is dropped, its whitespace and line break carry over to the next
 					// token.
-					if (removeComments && node.Kind == K.Comment && At(node.Start, "<!--") && !At(node.Start, "<!--[") && !At(node.Start, "<!--!") && !At(node.Start, "<!--<!["))
+					if (removeComments && node.Kind == NodeKind.Comment && At(node.Start, "<!--") && !At(node.Start, "<!--[") && !At(node.Start, "<!--!") && !At(node.Start, "<!--<!["))
 					{
 						spaceBefore = space;
 						breakBefore = lineBreak;
 						continue;
 					}
 					spaceBefore = breakBefore = false;
-					bool hug = node.Kind == K.Close && stackTop >= 0 && nodes[stackTop].Kind == K.Open && nodes[stackTop].Name == node.Name;
+					bool hug = node.Kind == NodeKind.Close && lastWritten >= 0 && nodes[lastWritten].Kind == NodeKind.Open && nodes[lastWritten].Name == node.Name;
 					bool outside = i <= headEnd || i >= bodyStart;
 					bool block = removeSpaceAroundBlocks && !hug && (gapLeft[i] == Block || gapRight[i] == Block);
 					// A line break where the source had one, a single space otherwise; none at the edges of
 					// the document and, if asked, none against a block.
 					if (space && sb.Length > 0 && !outside && !block)
 						sb.Append(lineBreak ? '\n' : ' ');
-					stackTop = i;
+					lastWritten = i;
 					switch (node.Kind)
 					{
-						case K.Text:
+						case NodeKind.Text:
 						{
-							// run records a whitespace run and run2 whether it held a line break;
+							// run records a whitespace run and runHasBreak whether it held a line break;
 							// the text's trailing whitespace was already left to the next token,
 							// so a run is flushed only before a non-space character.
-							bool run = false, run2 = false;
+							bool run = false, runHasBreak = false;
 							for (int j = node.Start; j < node.End; j++)
 							{
 								char c = _s[j];
-								if (IsSpace(c)) { run = true; run2 |= c == '\n' || c == '\r'; }
+								if (IsSpace(c)) { run = true; runHasBreak |= c == '\n' || c == '\r'; }
 								else
 								{
-									if (run) sb.Append(run2 ? '\n' : ' ');
-									run = run2 = false;
+									if (run) sb.Append(runHasBreak ? '\n' : ' ');
+									run = runHasBreak = false;
 									sb.Append(c);
 								}
 							}
 							break;
 						}
-						case K.Open: case K.Close:
+						case NodeKind.Open: case NodeKind.Close:
 							WriteTag(sb, node.Start, -1);
 							break;
-						case K.Raw:
+						case NodeKind.Raw:
 							WriteTag(sb, node.Start, -1);
 							int bodyEnd = node.End;
 							bool js = rawBody is not null && node.Name is "script" or "style";
@@ -338,13 +338,13 @@ namespace Anvil.Core.Format
 			// `html`, `head`, `body` or an element that sits in the head.
 			private bool IsFrameOrHead(Node n, bool closingOnly)
 			{
-				if (n.Kind == K.Comment) return At(n.Start, "<!--");
-				if (closingOnly) return n.Kind == K.Close && n.Name is "html" or "body";
-				if (n.Kind == K.Doctype) return true;
+				if (n.Kind == NodeKind.Comment) return At(n.Start, "<!--");
+				if (closingOnly) return n.Kind == NodeKind.Close && n.Name is "html" or "body";
+				if (n.Kind == NodeKind.Doctype) return true;
 				// The `&&` binds more tightly than the pattern `or`, so the kind check covers only
 				// the html, head and body names, while the head-element names match with any kind
 				// of token.
-				return n.Kind is K.Open or K.Close or K.Raw && n.Name is "html" or "head" or "body"
+				return n.Kind is NodeKind.Open or NodeKind.Close or NodeKind.Raw && n.Name is "html" or "head" or "body"
 					or "meta" or "link" or "base" or "title" or "style" or "script";
 			}
 
@@ -384,7 +384,7 @@ namespace Anvil.Core.Format
 				ParseTag(start, out int nameEnd, out bool selfClosing, out bool spaceBeforeSlash, _attrs);
 				sb.Append(_s, start, nameEnd - start);
 				bool xmlClosed = false;
-				foreach (var (nameStart, nameEnd2, valueStart, valueEnd, newLine) in _attrs)
+				foreach (var (nameStart, attributeNameEnd, valueStart, valueEnd, newLine) in _attrs)
 				{
 					// A negative level, as the minifier passes, writes every attribute after a
 					// single space; in layout mode an attribute that started on a new line gets
@@ -396,12 +396,12 @@ namespace Anvil.Core.Format
 					}
 					else
 						sb.Append(' ');
-					sb.Append(_s, nameStart, nameEnd2 - nameStart);
+					sb.Append(_s, nameStart, attributeNameEnd - nameStart);
 					if (valueStart >= 0)
 						sb.Append('=').Append(_s, valueStart, valueEnd - valueStart);
 					// A bare `/` that is the last attribute comes before `>` in the source, and
 					// this keeps a space between them.
-					xmlClosed = nameEnd2 - nameStart == 1 && _s[nameStart] == '/' && valueStart < 0;
+					xmlClosed = attributeNameEnd - nameStart == 1 && _s[nameStart] == '/' && valueStart < 0;
 				}
 				if (selfClosing)
 					sb.Append(spaceBeforeSlash ? " />" : "/>");
@@ -447,12 +447,12 @@ namespace Anvil.Core.Format
 					}
 					int nameStart = p++;
 					while (p < _n && !IsSpace(_s[p]) && _s[p] is not ('/' or '=' or '>')) p++;
-					int nameEnd2 = p;
+					int attributeNameEnd = p;
 					int q = p;
 					while (q < _n && IsSpace(_s[q])) q++;
 					if (q >= _n || _s[q] != '=')
 					{
-						attrs?.Add((nameStart, nameEnd2, -1, -1, newLine));
+						attrs?.Add((nameStart, attributeNameEnd, -1, -1, newLine));
 						continue;
 					}
 					q++;
@@ -468,7 +468,7 @@ namespace Anvil.Core.Format
 					}
 					else
 						while (q < _n && !IsSpace(_s[q]) && _s[q] != '>') q++;
-					attrs?.Add((nameStart, nameEnd2, valueStart, q, newLine));
+					attrs?.Add((nameStart, attributeNameEnd, valueStart, q, newLine));
 					p = q;
 				}
 			}
@@ -544,21 +544,21 @@ namespace Anvil.Core.Format
 								end++;
 							}
 							node.End = end;
-							node.Kind = K.Comment;
+							node.Kind = NodeKind.Comment;
 							node.Left = node.Right = Through;
 						}
 						else if (At(position, "<![CDATA["))
 						{
 							int end = _s.IndexOf("]]>", position, StringComparison.Ordinal);
 							node.End = end < 0 ? _n : end + 3;
-							node.Kind = K.Verbatim;
+							node.Kind = NodeKind.Verbatim;
 						}
 						else
 						{
 							int end = _s.IndexOf('>', position);
 							node.End = end < 0 ? _n : end + 1;
 							bool doctype = AtIgnoreCase(position + 2, "doctype");
-							node.Kind = doctype ? K.Doctype : K.Comment;
+							node.Kind = doctype ? NodeKind.Doctype : NodeKind.Comment;
 							// A doctype is laid out as a block.
 							node.Left = node.Right = doctype ? Block : Through;
 						}
@@ -574,7 +574,7 @@ namespace Anvil.Core.Format
 						{
 							int end = _s.IndexOf('>', position);
 							node.End = end < 0 ? _n : end + 1;
-							node.Kind = K.Comment;
+							node.Kind = NodeKind.Comment;
 							node.Left = node.Right = next == '?' ? Inline : Through;
 							nodes.Add(node);
 							position = node.End;
@@ -582,16 +582,16 @@ namespace Anvil.Core.Format
 						}
 						{
 							bool closing = next == '/';
-							int after = ParseTag(position, out int tagName, out bool selfClosing, out _, closing ? null : _attrs);
+							int after = ParseTag(position, out int nameEnd, out bool selfClosing, out _, closing ? null : _attrs);
 							if (after < 0)
 							{
 								node.End = _n;
-								node.Kind = K.Verbatim;
+								node.Kind = NodeKind.Verbatim;
 								nodes.Add(node);
 								position = node.End;
 								continue;
 							}
-							string name = Name(position + (closing ? 2 : 1), tagName);
+							string name = Name(position + (closing ? 2 : 1), nameEnd);
 							node.Name = name;
 							node.TagEnd = node.End = after;
 							node.SelfClosing = selfClosing;
@@ -603,7 +603,7 @@ namespace Anvil.Core.Format
 							bool framing = name is "html" or "head" or "body";
 							if (closing)
 							{
-								node.Kind = K.Close;
+								node.Kind = NodeKind.Close;
 								if (name is "svg" or "math") svgDepth = Math.Max(0, svgDepth - 1);
 								// A template close tag breaks only after itself, and br, select,
 								// datalist and template start tags break only before themselves.
@@ -614,7 +614,7 @@ namespace Anvil.Core.Format
 							}
 							else if (RawTags.Contains(name) && !(selfClosing && svgDepth > 0))
 							{
-								node.Kind = K.Raw;
+								node.Kind = NodeKind.Raw;
 								// A raw element with no close tag, and plaintext always, runs to
 								// the end of input.
 								int close = name == "plaintext" ? -1 : RawEnd(name, after);
@@ -625,7 +625,7 @@ namespace Anvil.Core.Format
 							}
 							else
 							{
-								node.Kind = K.Open;
+								node.Kind = NodeKind.Open;
 								if (name is "svg" or "math" && !selfClosing) svgDepth++;
 								if (framing || name is "meta" or "link" or "base")
 								{
@@ -650,7 +650,7 @@ namespace Anvil.Core.Format
 						textEnd++;
 					while (IsSpace(_s[textEnd - 1])) textEnd--;
 					node.End = textEnd;
-					node.Kind = K.Text;
+					node.Kind = NodeKind.Text;
 					nodes.Add(node);
 					position = node.End;
 				}
@@ -667,24 +667,24 @@ namespace Anvil.Core.Format
 				for (int i = 0; i < nodes.Count; i++)
 				{
 					Node node = nodes[i];
-					if (node.Kind is K.Open or K.Raw)
+					if (node.Kind is NodeKind.Open or NodeKind.Raw)
 					{
 						ImpliedEnd(stack, node.Name);
 						// Keeps rejected the same length as the stack after the implied end tags
 						// have popped names.
 						rejected.RemoveRange(stack.Count, rejected.Count - stack.Count);
-						if (node.Kind == K.Open && node.Name == "form" && stack.Contains("form") && node.Left != Through) // a nested form is ignored
+						if (node.Kind == NodeKind.Open && node.Name == "form" && stack.Contains("form") && node.Left != Through) // a nested form is ignored
 						{
 							node.Right = node.Left = Through;
 							nodes[i] = node;
 						}
-						else if (node.Kind == K.Open && !node.SelfClosing && !VoidTags.Contains(node.Name))
+						else if (node.Kind == NodeKind.Open && !node.SelfClosing && !VoidTags.Contains(node.Name))
 						{
 							stack.Add(node.Name);
 							rejected.Add(node.NotABlock);
 						}
 					}
-					else if (node.Kind == K.Close)
+					else if (node.Kind == NodeKind.Close)
 					{
 						int open = FindOpen(stack, node.Name);
 						if (open >= 0)
@@ -819,12 +819,12 @@ namespace Anvil.Core.Format
 			}
 		}
 
-		private enum K : byte { Text, Verbatim, Comment, Doctype, Open, Close, Raw }
+		private enum NodeKind : byte { Text, Verbatim, Comment, Doctype, Open, Close, Raw }
 
 		private struct Node
 		{
 			public int Start, End, TagEnd;
-			public K Kind;
+			public NodeKind Kind;
 			public bool Ws, SelfClosing, NotABlock;
 			public byte Nl;
 			public byte Left, Right;

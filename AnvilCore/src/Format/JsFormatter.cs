@@ -482,7 +482,7 @@ public static class JsFormatter
         /// the indent of lines inside it, and whether it is laid out one entry per line.</summary>
         readonly List<(int Open, int Close, int Indent, bool Lines)> _open = [];
 
-        int _line;
+        int _lineIndent;
 
         public string Go()
         {
@@ -508,8 +508,8 @@ public static class JsFormatter
                     // Never a blank line straight after an opening bracket or before a closing one.
                     if (t.Breaks > 1 && !closer && !afterOpen) _out.Append(_nl);
 
-                    _line = closer ? _open[^1].Indent - 1 : _open.Count > 0 ? _open[^1].Indent : 0;
-                    for (var d = 0; d < _line; d++) _out.Append(_unit);
+                    _lineIndent = closer ? _open[^1].Indent - 1 : _open.Count > 0 ? _open[^1].Indent : 0;
+                    for (var d = 0; d < _lineIndent; d++) _out.Append(_unit);
                 }
                 else if (prev is not null && !(closer && afterOpen) && Spaced(prev, t)) _out.Append(' ');
 
@@ -533,7 +533,7 @@ public static class JsFormatter
                         var multi = t.Text == "{" && (t.Block || !OneLine(k));
                         // One level in from the line it opens on, or from the bracket it opens in if that is less:
                         // a block opened on a condition's continuation line is not pushed further in.
-                        _open.Add((k, t.Match, Math.Min(_line, _open.Count > 0 ? _open[^1].Indent : 0) + 1, multi));
+                        _open.Add((k, t.Match, Math.Min(_lineIndent, _open.Count > 0 ? _open[^1].Indent : 0) + 1, multi));
                         pending = multi;
                         break;
                     case "}" when t.Block && closer:

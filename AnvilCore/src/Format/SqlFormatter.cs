@@ -870,7 +870,7 @@ public static class SqlFormatter
         private bool IsCreateTable()
         {
             var start = -1;
-            var saw = false;
+            var sawTable = false;
             for (var i = _toks.Count > 0 ? IndexOfStatementStart() : 0; i < _toks.Count; i++)
             {
                 if (_toks[i].IsComment) continue;
@@ -884,8 +884,8 @@ public static class SqlFormatter
                 }
                 else
                 {
-                    if (string.Equals(_toks[i].Upper, "TABLE", StringComparison.Ordinal)) saw = true;
-                    if (_toks[i].Is('(') || _toks[i].Is(';')) return saw;
+                    if (string.Equals(_toks[i].Upper, "TABLE", StringComparison.Ordinal)) sawTable = true;
+                    if (_toks[i].Is('(') || _toks[i].Is(';')) return sawTable;
                     if (_toks[i].Upper is "AS" or "SELECT") return false;
                 }
             }
@@ -1039,11 +1039,11 @@ public static class SqlFormatter
                 if (cur.SpaceBefore) return true;
                 // Two symbols stay together unless the second is a sign after a comparison or
                 // arithmetic operator (`a <> -1`), or a `?` placeholder after a comparison.
-                var plain = prev.Text is "=" or "<" or ">" or "<>" or "<=" or ">=" or "!=";
+                var afterComparison = prev.Text is "=" or "<" or ">" or "<>" or "<=" or ">=" or "!=";
                 // "a <> -1" keeps the space before the sign. "a <-1" without spaces stays joined,
                 // since '<' and '-' are separate symbols here.
-                return cur.Unary && (plain || prev.Text is "*" or "/" or "+" or "||" or "%")
-                    || cur.Text == "?" && plain;
+                return cur.Unary && (afterComparison || prev.Text is "*" or "/" or "+" or "||" or "%")
+                    || cur.Text == "?" && afterComparison;
             }
             var symbol = prev.Kind == SqlTokenKind.Operator;
             var curSym = cur.Kind == SqlTokenKind.Operator;

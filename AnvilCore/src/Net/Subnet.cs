@@ -119,17 +119,17 @@ public static class Subnet
         if (t.Length > 200) throw new InputException("That is too long to be an address.");
 
         string address = t, prefixText = "";
-        int slash = t.IndexOf('/');
-        if (slash < 0) slash = t.IndexOfAny([' ', '\t']);
-        if (slash >= 0)
+        int separator = t.IndexOf('/');
+        if (separator < 0) separator = t.IndexOfAny([' ', '\t']);
+        if (separator >= 0)
         {
-            address = t[..slash].Trim();
-            prefixText = t[(slash + 1)..].Trim();
+            address = t[..separator].Trim();
+            prefixText = t[(separator + 1)..].Trim();
         }
         if (prefixText.StartsWith('/')) prefixText = prefixText[1..].Trim();
         // This is the 1-based position of the prefix in the trimmed text, used to point errors at
         // it. It is 0 when there is no separator.
-        int prefixColumn = slash >= 0 ? t.IndexOf(prefixText, slash + 1, StringComparison.Ordinal) + 1 : 0;
+        int prefixColumn = separator >= 0 ? t.IndexOf(prefixText, separator + 1, StringComparison.Ordinal) + 1 : 0;
 
         // A colon alone decides the family; anything without one goes to the IPv4 parser.
         bool v6 = address.Contains(':');
@@ -138,9 +138,9 @@ public static class Subnet
 
         string note = "";
         int prefix;
-        if (slash < 0 || prefixText.Length == 0)
+        if (separator < 0 || prefixText.Length == 0)
         {
-            if (slash >= 0)
+            if (separator >= 0)
             {
                 throw new InputException(
                     "Something is missing after the address: add a prefix length such as /24.",

@@ -140,12 +140,12 @@ public static class BaseConverter
             {
                 var (line, col) = InputException.Locate(s, idx);
                 string what = char.IsControl(c) ? "A control character" : $"\"{c}\"";
-                string an = b == NumberBase.Octal ? "an" : "a";
-                string a0 = b == NumberBase.Octal ? "An" : "A";
+                string article = b == NumberBase.Octal ? "an" : "a";
+                string capitalArticle = b == NumberBase.Octal ? "An" : "A";
                 throw new InputException(
                     v == 99
-                        ? $"{what} is not a digit. {a0} {BaseName(b)} number uses {AllowedDigits(b)}."
-                        : $"{what} is not {an} {BaseName(b)} digit. {a0} {BaseName(b)} number uses {AllowedDigits(b)}.",
+                        ? $"{what} is not a digit. {capitalArticle} {BaseName(b)} number uses {AllowedDigits(b)}."
+                        : $"{what} is not {article} {BaseName(b)} digit. {capitalArticle} {BaseName(b)} number uses {AllowedDigits(b)}.",
                     line, col);
             }
 

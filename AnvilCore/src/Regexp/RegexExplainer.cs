@@ -802,13 +802,13 @@ public static class RegexExplainer
             if (c is >= '1' and <= '9')
             {
                 // Either a reference to a group ("\1" or "\12"), or a character code in base 8 ("\077").
-                var digits = Pos;
-                while (digits < _pattern.Length && char.IsAsciiDigit(_pattern[digits]))
+                var digitsEnd = Pos;
+                while (digitsEnd < _pattern.Length && char.IsAsciiDigit(_pattern[digitsEnd]))
                 {
-                    digits++;
+                    digitsEnd++;
                 }
 
-                var number = _pattern[(start + 1)..digits];
+                var number = _pattern[(start + 1)..digitsEnd];
                 // EcmaScript drops trailing digits until what is left names a group. For example,
                 // with 1 group, "\12" becomes a reference to group 1 followed by a plain '2'.
                 if (_ecmaScript && _known is not null)
@@ -818,7 +818,7 @@ public static class RegexExplainer
                         number = number[..^1];
                     }
 
-                    digits = start + 1 + number.Length;
+                    digitsEnd = start + 1 + number.Length;
                 }
 
                 // In the first pass every \digits is taken as a reference, so its length there can
@@ -826,7 +826,7 @@ public static class RegexExplainer
                 // returned.
                 if (_known is null || (number.Length > 0 && _known.Has(number)))
                 {
-                    Pos = digits;
+                    Pos = digitsEnd;
                     return Add(start, Pos - start, "the same text that group " + number + " matched earlier", depth, RegexPartKind.Backreference);
                 }
 
@@ -1379,10 +1379,10 @@ public static class RegexExplainer
                 {
                     var close = next == '<' ? '>' : '\'';
                     var end = _pattern.IndexOf(close, Pos + 1);
-                    var lineEnd = _pattern.IndexOf(')', Pos + 1);
+                    var closeParen = _pattern.IndexOf(')', Pos + 1);
 
                     // With no name, or no closing quote or bracket before the next ")", the name is not complete.
-                    if (end < 0 || (lineEnd >= 0 && lineEnd < end) || end == Pos + 1)
+                    if (end < 0 || (closeParen >= 0 && closeParen < end) || end == Pos + 1)
                     {
                         meaning = $"a group whose name is not complete";
                         broken = true;
@@ -1656,11 +1656,11 @@ public static class RegexExplainer
 
             // Conditions that begin with "(?#", "(?'" or a named "(?<", but not "(?<=" or "(?<!",
             // are not allowed as conditions.
-            var lookaround = Pos + 2 < _pattern.Length && _pattern[Pos + 1] == '?'
+            var commentOrNamedGroup = Pos + 2 < _pattern.Length && _pattern[Pos + 1] == '?'
                 && (_pattern[Pos + 2] == '#'
                     || _pattern[Pos + 2] == '\''
                     || (_pattern[Pos + 2] == '<' && Pos + 3 < _pattern.Length && _pattern[Pos + 3] is not '!' and not '='));
-            if (lookaround)
+            if (commentOrNamedGroup)
             {
                 var notAllowed = Group(depth, ref o);
                 notAllowed.Meaning = "condition: this cannot be a comment or a named group: " + notAllowed.Meaning;
@@ -1679,8 +1679,8 @@ public static class RegexExplainer
             if (condition.Kind == RegexPartKind.Group && Nodes[before] == condition && !condition.Problem)
             {
                 condition.Kind = RegexPartKind.Conditional;
-                var start2 = condition.Meaning.IndexOf(": ", StringComparison.Ordinal);
-                condition.Meaning = "condition: the text from here on must match this" + (start2 > 0 && condition.Meaning.StartsWith("capturing group", StringComparison.Ordinal) ? condition.Meaning[start2..] : "");
+                var colon = condition.Meaning.IndexOf(": ", StringComparison.Ordinal);
+                condition.Meaning = "condition: the text from here on must match this" + (colon > 0 && condition.Meaning.StartsWith("capturing group", StringComparison.Ordinal) ? condition.Meaning[colon..] : "");
 
                 // A group used as the condition does not capture, so its number is given back.
                 if (!o.N)

@@ -4,7 +4,7 @@ using System.Text;
 namespace Anvil.Core.Text;
 
 /// <summary>
-/// Text case conversion (spec 6.4): UPPER, lower, Title Case, Sentence case, camel/Pascal/
+/// Text case conversion: UPPER, lower, Title Case, Sentence case, camel/Pascal/
 /// snake/kebab/CONSTANT_CASE.
 /// </summary>
 /// <remarks>
@@ -110,9 +110,9 @@ public static class CaseConverter
         var sb = new StringBuilder(text.Length + 16);
         for (int i = 0; i < lines.Count; i++)
         {
-            var (start, len, cont) = lines[i];
+            var (start, len, terminator) = lines[i];
             sb.Append(ConvertLine(text.Substring(start, len), style));
-            sb.Append(text, start + len, cont);
+            sb.Append(text, start + len, terminator);
             // Cancellation and progress run every 1024 lines, starting with the first, to keep
             // their cost low on large text.
             if ((i & 1023) == 0)

@@ -32,10 +32,10 @@ public static class FindReplace
         }
         // Limits below 50 ms or above a minute are pulled into that range; TooLong reports the
         // same clamped figure.
-        int to = Math.Clamp(o.TimeoutMilliseconds, 50, 60000);
+        int milliseconds = Math.Clamp(o.TimeoutMilliseconds, 50, 60000);
         try
         {
-            return new Regex(p, opt, TimeSpan.FromMilliseconds(to));
+            return new Regex(p, opt, TimeSpan.FromMilliseconds(milliseconds));
         }
         catch (RegexParseException e)
         {

@@ -23,7 +23,7 @@ public static class TextCounts
         text ??= "";
         encoding ??= new UTF8Encoding(false);
         long codePoints = 0, charsNoSpaces = 0, words = 0, lines = 0, sentences = 0;
-        bool curWordText = false, curWordLetter = false, hasEnder = false, endPending = false;
+        bool curWordText = false, curWordLetter = false, sentenceHasText = false, endPending = false;
         int n = text.Length;
         for (int i = 0; i < n; i++)
         {
@@ -42,7 +42,7 @@ public static class TextCounts
                 // counted.
                 if (curWordText && curWordLetter) words++;
                 curWordText = curWordLetter = false;
-                if (endPending) { sentences++; endPending = false; hasEnder = false; }
+                if (endPending) { sentences++; endPending = false; sentenceHasText = false; }
             }
             else
             {
@@ -51,9 +51,9 @@ public static class TextCounts
                 bool isEnder = c is '.' or '!' or '?' or '…' or '。';
                 // A sentence ends only on a terminator that follows a letter or digit, so a bare
                 // "..." or "?!" opening the text counts nothing.
-                if (isEnder) { if (hasEnder) endPending = true; }
+                if (isEnder) { if (sentenceHasText) endPending = true; }
                 else if (endPending && c is '"' or '\'' or ')' or ']' or '’' or '”') { }
-                else { endPending = false; if (isLetterOrDigit) hasEnder = true; }
+                else { endPending = false; if (isLetterOrDigit) sentenceHasText = true; }
             }
             // A "\r\n" pair counts once at its '\n'; a lone '\r' counts as its own break.
             if (c == '\n' || (c == '\r' && (i + 1 >= n || text[i + 1] != '\n')))
@@ -65,7 +65,7 @@ public static class TextCounts
         if (curWordText && curWordLetter) words++;
         // Text whose last sentence lacks trailing whitespace, or has no terminator at all, still
         // counts one sentence.
-        if (endPending || hasEnder) sentences++;
+        if (endPending || sentenceHasText) sentences++;
         // Text without a final newline adds one more line; empty text gives zero lines.
         bool endsMid = n > 0 && text[^1] is not ('\n' or '\r');
         if (endsMid) lines++;
@@ -82,7 +82,7 @@ public static class TextCounts
         text ??= "";
         var span = text.AsSpan();
         long count = 0;
-        int last = 0;
+        int steps = 0;
         while (!span.IsEmpty)
         {
             int len = StringInfo.GetNextTextElementLength(span);
@@ -90,7 +90,7 @@ public static class TextCounts
             count++;
             // Progress continues from n up to 2n, e.g. for n = 100 with 30 units left it reports
             // 170 of 200.
-            if (((++last) & 0xFFFF) == 0) { work.Check(); work.Report(text.Length * 2L - span.Length, text.Length * 2L); }
+            if (((++steps) & 0xFFFF) == 0) { work.Check(); work.Report(text.Length * 2L - span.Length, text.Length * 2L); }
         }
         return count;
     }

@@ -490,14 +490,14 @@ public static class Cron
 
             DateTimeOffset put;
             DateTimeOffset? again = null;
-            bool later = false;
+            bool dropMoved = false;
             if (zone.IsInvalidTime(local))
             {
                 // A wall time that falls in the skipped hour is moved past the change. With a star
                 // in the hour field the other hours already cover that span, so the moved copy is
                 // dropped instead of doubling up.
                 put = TimeZones.Around(local, zone).Moment;
-                later = hourStar;
+                dropMoved = hourStar;
             }
             else if (zone.IsAmbiguousTime(local))
             {
@@ -514,7 +514,7 @@ public static class Cron
                 put = new DateTimeOffset(local, zone.GetUtcOffset(local));
             }
 
-            if (!later)
+            if (!dropMoved)
             {
                 // Second passings that fall before this moment go first.
                 while (second.Count > 0 && second.Peek() <= put) Emit(second.Dequeue());
@@ -557,7 +557,7 @@ public static class Cron
             }
             // With no minute left in this hour, the search moves to the top of the next hour.
             // AddHours carries over into the next day at 23:00.
-            if (!e.Minute.Has(w.Minute)) { int mm0 = e.Minute.Next(w.Minute + 1); w = mm0 is < 0 or > 59 ? w.Date.AddHours(w.Hour).AddHours(1) : w.Date.AddHours(w.Hour).AddMinutes(mm0); continue; }
+            if (!e.Minute.Has(w.Minute)) { int mm = e.Minute.Next(w.Minute + 1); w = mm is < 0 or > 59 ? w.Date.AddHours(w.Hour).AddHours(1) : w.Date.AddHours(w.Hour).AddMinutes(mm); continue; }
             if (e.Second is not { } s || s.Has(w.Second)) break;
             int ss = s.Next(w.Second + 1);
             // With no second left in this minute, the search moves to the start of the next

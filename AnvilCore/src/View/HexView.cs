@@ -324,7 +324,7 @@ public static class HexText
             {
                 i += 2;
             }
-            int digits = i;
+            int digitsStart = i;
             while (i < s.Length && Uri.IsHexDigit(s[i]))
             {
                 i++;
@@ -338,15 +338,15 @@ public static class HexText
             int end = i;
             // Reaching this point with no digits can only happen after "0x". Any other character
             // that starts a group would have been a digit or been refused above.
-            if (i - digits == 0)
+            if (i - digitsStart == 0)
             {
                 throw new InputException("There are no digits after \"0x\".", 1, start + 1);
             }
-            if ((i - digits) % 2 != 0)
+            if ((i - digitsStart) % 2 != 0)
             {
                 throw new InputException($"\"{s[start..end]}\" has an odd number of hexadecimal digits. Each byte needs two, for example 0A rather than A.", 1, start + 1);
             }
-            for (int j = digits; j < i; j += 2)
+            for (int j = digitsStart; j < i; j += 2)
             {
                 bytes.Add((byte)(Hex(s[j]) << 4 | Hex(s[j + 1])));
             }
@@ -461,13 +461,13 @@ public static class HexText
                 default:
                     throw new ArgumentOutOfRangeException(nameof(encoding));
             }
-            bool one = ignoreAsciiCase && char.IsAsciiLetter(c);
+            bool foldLetter = ignoreAsciiCase && char.IsAsciiLetter(c);
             for (int j = start; j < bytes.Count; j++)
             {
                 // Only a byte equal to the ASCII letter itself is marked. In UTF-16 the letter 'a'
                 // gives 0x61 and 0x00, and only the 0x61 folds, so a zero byte is never matched
                 // against 0x20.
-                fold.Add(one && bytes[j] == c);
+                fold.Add(foldLetter && bytes[j] == c);
             }
             if (bytes.Count > MaxPatternLength)
             {
@@ -863,26 +863,26 @@ public sealed class HexView : IDisposable
                 _work.Check();
                 // The window never reaches back past first. If the buffer is larger than the rest
                 // of the range, this read is the last one.
-                long rowStart = Math.Max(first, end - _buffer.Length);
-                int read = (int)(end - rowStart);
-                int got = _view.Read(rowStart, _buffer.AsSpan(0, read));
+                long windowStart = Math.Max(first, end - _buffer.Length);
+                int read = (int)(end - windowStart);
+                int got = _view.Read(windowStart, _buffer.AsSpan(0, read));
                 int i = LastIndexOf(_buffer.AsSpan(0, got), _pattern);
                 if (i >= 0)
                 {
-                    return rowStart + i;
+                    return windowStart + i;
                 }
                 // Each read but the last overlaps the next by n - 1 bytes, so those bytes are left
                 // out of the count. That way the total comes to roughly the number of starting
                 // offsets tried.
                 _done += read - (n - 1);
                 _work.Report(Math.Min(_done, Total - 1), Total);
-                if (rowStart <= first)
+                if (windowStart <= first)
                 {
                     return -1;
                 }
                 // The next window ends n - 1 bytes into this one, so a match that starts just
-                // before rowStart and runs across it is still seen whole.
-                end = rowStart + n - 1;
+                // before windowStart and runs across it is still seen whole.
+                end = windowStart + n - 1;
             }
         }
     }

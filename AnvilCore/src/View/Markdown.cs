@@ -342,9 +342,9 @@ public static class Markdown
                     break;
                 case FencedCodeBlock f:
                     {
-                        var info = f.Info ?? "";
-                        var lang = string.IsNullOrEmpty(f.Arguments) ? info : info + " " + f.Arguments;
-                        list.Add(new MdCodeBlock(LinesOf(f), info, lang, true));
+                        var language = f.Info ?? "";
+                        var info = string.IsNullOrEmpty(f.Arguments) ? language : language + " " + f.Arguments;
+                        list.Add(new MdCodeBlock(LinesOf(f), language, info, true));
                         break;
                     }
                 case CodeBlock c:

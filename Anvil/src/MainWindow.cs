@@ -159,8 +159,8 @@ public sealed class MainWindow : Window
 
         var pages = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
         pages.Children.Add(new Border { Height = 1, Background = Line, Margin = new Thickness(16, 0, 16, 6) });
-        foreach (var key2 in new[] { "Settings", "Privacy", "Licence" })
-            pages.Children.Add(_nav[key2]);
+        foreach (var id in new[] { "Settings", "Privacy", "Licence" })
+            pages.Children.Add(_nav[id]);
 
         _licence.Margin = new Thickness(22, 10, 14, 0);
         _licence.Cursor = System.Windows.Input.Cursors.Hand;
@@ -297,25 +297,25 @@ public sealed class MainWindow : Window
         // Alt keys show up as SystemKey, so read the real one out of that.
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
 
-        bool hasKey = mods == ModifierKeys.Control;
-        bool hasCS = mods == (ModifierKeys.Control | ModifierKeys.Shift);
+        bool ctrl = mods == ModifierKeys.Control;
+        bool ctrlShift = mods == (ModifierKeys.Control | ModifierKeys.Shift);
 
         string? which = null;
-        if (hasKey && key == Key.K) { e.Handled = true; FocusSearch(); return; }
-        if (hasKey && key == Key.T) { e.Handled = true; NewTab(); return; }
+        if (ctrl && key == Key.K) { e.Handled = true; FocusSearch(); return; }
+        if (ctrl && key == Key.T) { e.Handled = true; NewTab(); return; }
         // Ctrl+W on the last tab still leaves a fresh Home tab, because CloseTab reopens one.
-        if (hasKey && key == Key.W) { e.Handled = true; if (_tab != null) CloseTab(_tab); return; }
+        if (ctrl && key == Key.W) { e.Handled = true; if (_tab != null) CloseTab(_tab); return; }
 
         // Ctrl+Tab walks tabs, Ctrl+Shift+Tab the other way round, the same as any browser.
-        if ((hasKey || hasCS) && key == Key.Tab)
+        if ((ctrl || ctrlShift) && key == Key.Tab)
         {
             e.Handled = true;
-            CycleTab(hasKey ? 1 : -1);
+            CycleTab(ctrl ? 1 : -1);
             return;
         }
         // Ctrl+1 to Ctrl+9 pick the first nine tabs. A number past the last tab is left unhandled,
         // so it reaches the focused control.
-        if (hasKey && key >= Key.D1 && key <= Key.D9)
+        if (ctrl && key >= Key.D1 && key <= Key.D9)
         {
             // Key.D1 through Key.D9 are consecutive, so Ctrl+3 gives n = 2, the third tab.
             int n = key - Key.D1;
@@ -326,22 +326,22 @@ public sealed class MainWindow : Window
         // Back and forward, the same as a browser.
         if (mods == ModifierKeys.Alt && key == Key.Left) { e.Handled = true; Step(-1); return; }
         if (mods == ModifierKeys.Alt && key == Key.Right) { e.Handled = true; Step(1); return; }
-        if (hasCS && key == Key.V) { e.Handled = true; SmartPaste(Board.Get()); return; }
+        if (ctrlShift && key == Key.V) { e.Handled = true; SmartPaste(Board.Get()); return; }
         // Zoom, the way a browser does it.
-        if (hasKey && (key == Key.OemPlus || key == Key.Add)) { e.Handled = true; App.Zoom(1); return; }
-        if (hasKey && (key == Key.OemMinus || key == Key.Subtract)) { e.Handled = true; App.Zoom(-1); return; }
-        if (hasKey && (key == Key.D0 || key == Key.NumPad0)) { e.Handled = true; App.Zoom(0); return; }
+        if (ctrl && (key == Key.OemPlus || key == Key.Add)) { e.Handled = true; App.Zoom(1); return; }
+        if (ctrl && (key == Key.OemMinus || key == Key.Subtract)) { e.Handled = true; App.Zoom(-1); return; }
+        if (ctrl && (key == Key.D0 || key == Key.NumPad0)) { e.Handled = true; App.Zoom(0); return; }
         // Alt+Z turns word wrap on and off.
         if (mods == ModifierKeys.Alt && key == Key.Z)
         { e.Handled = true; App.S.Wrap = !App.S.Wrap; App.SaveSettings(true); return; }
 
-        if (hasKey && key == Key.O) which = "open";
-        else if (hasKey && key == Key.S) which = "save";
-        else if (hasCS && key == Key.C) which = "copy";
-        else if (hasKey && key == Key.L) which = "clear";
-        else if (hasKey && key == Key.Enter && !_search.IsKeyboardFocusWithin) which = "run";
-        else if (hasCS && key == Key.X) which = "swap";
-        else if (hasKey && key == Key.D) { e.Handled = true; ToggleFavourite(); return; }
+        if (ctrl && key == Key.O) which = "open";
+        else if (ctrl && key == Key.S) which = "save";
+        else if (ctrlShift && key == Key.C) which = "copy";
+        else if (ctrl && key == Key.L) which = "clear";
+        else if (ctrl && key == Key.Enter && !_search.IsKeyboardFocusWithin) which = "run";
+        else if (ctrlShift && key == Key.X) which = "swap";
+        else if (ctrl && key == Key.D) { e.Handled = true; ToggleFavourite(); return; }
 
         // Tool shortcuts are only offered while a tool view is showing, not a settings page. A key
         // is marked handled only when the view says it acted on it.
@@ -373,11 +373,11 @@ public sealed class MainWindow : Window
             // Clamped because _pick can point past the end after the list shrinks, for example
             // once a refresh gives fewer hits.
             var tool = _shown[Math.Clamp(_pick, 0, _shown.Count - 1)].Tool;
-            var tab = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
+            var inNewTab = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
             // The box is cleared before the tool opens, so Opened sees an empty box and rebuilds
             // the side list in its normal order.
             _search.Clear();
-            OpenTool(tool.Id, newTab: tab);
+            OpenTool(tool.Id, newTab: inNewTab);
             return;
         }
         if (e.Key == Key.Escape)
@@ -858,10 +858,11 @@ public sealed class MainWindow : Window
 
         // A clear match opens that tool on the text, so smart paste behaves as a
         // single Ctrl+V into the right tool.
-        var (guesses, city, zip) = Recogniser.Detect(text);
-        // A city or postcode match always goes to Home's box, even when one guess looks certain.
+        var (guesses, ambiguous, label) = Recogniser.Detect(text);
+        // An ambiguous result or a detector's own label always goes to Home's box, even when one
+        // guess looks certain.
         // Only an unmixed guess with confidence of 0.5 or more opens directly.
-        if (guesses.Count > 0 && !city && zip == null && guesses[0].Confidence >= 0.5)
+        if (guesses.Count > 0 && !ambiguous && label == null && guesses[0].Confidence >= 0.5)
         {
             // When a tool is already in front, the guess gets a new tab, so the work in that tab
             // is not replaced. When Home is in front, the guess takes that tab.

@@ -21,7 +21,7 @@ public sealed class SqlTool : TextTool
 	private const string Example =
 		"select o.id, c.name, sum(i.qty * i.price) as total from orders o join customers c on c.id = o.customer_id left join items i on i.order_id = o.id where o.created >= '2026-01-01' and c.country in ('IN','US') and c.name <> 'it''s' group by o.id, c.name having sum(i.qty) > 0 order by total desc limit 20;";
 
-	private static readonly Choice Keywords2 = new("case", "Keywords",
+	private static readonly Choice KeywordCase = new("case", "Keywords",
 		[("upper", "UPPER CASE"), ("lower", "lower case"), ("keep", "As written")]);
 
 	/// <summary>
@@ -45,7 +45,7 @@ public sealed class SqlTool : TextTool
 			{
 				// "Reverse" names the other mode, so Format and One line swap into each other.
 				Id = "format", Label = "Format", Reverse = "minify", SaveExt = "sql",
-				Options = [Keywords2, new Choice("indent", "Indent", JsonTool.Indents),
+				Options = [KeywordCase, new Choice("indent", "Indent", JsonTool.Indents),
 					new Flag("mysql", "MySQL (backslash escapes and # comments)", false)],
 				Run = a => Result.Of(SqlFormatter.Format(a.Text, new SqlFormatOptions
 				{
@@ -59,7 +59,7 @@ public sealed class SqlTool : TextTool
 			new Mode
 			{
 				Id = "minify", Label = "One line", Reverse = "format", SaveExt = "sql",
-				Options = [Keywords2, new Flag("comments", "Remove comments", false),
+				Options = [KeywordCase, new Flag("comments", "Remove comments", false),
 					new Flag("mysql", "MySQL (backslash escapes and # comments)", false)],
 				Run = a => Result.Of(SqlFormatter.Minify(a.Text, a.Flag("comments"), Case(a),
 					a.Flag("mysql"), a.Flag("mysql"), a.Work))

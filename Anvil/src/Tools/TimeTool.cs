@@ -109,8 +109,8 @@ public sealed class TimeTool : TextTool
                     // One value gets the full table of formats rather than a row; a parse failure
                     // here carries no line number.
                     var read = UnixTime.Parse(a.Text, unitChoice);
-                    var line2 = UnixTime.Describe(read.Utc, zone, a.Now);
-                    var facts = Shared.Formats(line2);
+                    var formats = UnixTime.Describe(read.Utc, zone, a.Now);
+                    var facts = Shared.Formats(formats);
                     // The unit goes first so the person can see whether a size-based guess read
                     // seconds as milliseconds or the like.
                     facts.Insert(0, new Fact("Read as", UnixTime.UnitName(read.Unit) +
@@ -118,7 +118,7 @@ public sealed class TimeTool : TextTool
 
                     var r = Result.Facts([new Section("", facts)]);
                     // The copyable text is the reading in the chosen zone, which "to" reads back.
-                    r.Text = line2.Iso8601Local;
+                    r.Text = formats.Iso8601Local;
                     if (read.Note.Length > 0) r.Note(read.Note);
                     return r;
                 },
@@ -190,7 +190,7 @@ public sealed class TimeTool : TextTool
                     // rather than as UTC or local time, which lets it detect gaps and repeats at
                     // daylight-saving changes.
                     var conversion = TimeZones.Convert(DateTime.SpecifyKind(moment.DateTime, DateTimeKind.Unspecified), from, to);
-                    var facts2 = new List<Fact>
+                    var facts = new List<Fact>
                     {
                         new("In " + from.Id, conversion.Source.ToString("yyyy-MM-dd HH:mm:ss zzz")),
                         new("In " + to.Id, conversion.Target.ToString("yyyy-MM-dd HH:mm:ss zzz"), Tone: "accent"),
@@ -200,11 +200,11 @@ public sealed class TimeTool : TextTool
                     // twice when clocks go back; both are shown so the person can pick.
                     if (conversion.OtherSource is { } os && conversion.OtherTarget is { } ot)
                     {
-                        facts2.Add(new Fact("Other reading, " + from.Id, os.ToString("yyyy-MM-dd HH:mm:ss zzz"), Tone: "watch"));
-                        facts2.Add(new Fact("Other reading, " + to.Id, ot.ToString("yyyy-MM-dd HH:mm:ss zzz"), Tone: "watch"));
+                        facts.Add(new Fact("Other reading, " + from.Id, os.ToString("yyyy-MM-dd HH:mm:ss zzz"), Tone: "watch"));
+                        facts.Add(new Fact("Other reading, " + to.Id, ot.ToString("yyyy-MM-dd HH:mm:ss zzz"), Tone: "watch"));
                     }
 
-                    var r = Result.Facts([new Section("", facts2)]);
+                    var r = Result.Facts([new Section("", facts)]);
                     // A skipped or repeated clock time gets an explanation; an ordinary one gets
                     // no note.
                     if (conversion.Kind != WallClockKind.Normal) r.Note(conversion.Explanation);

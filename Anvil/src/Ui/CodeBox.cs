@@ -185,10 +185,10 @@ public sealed class CodeBox : Grid
     {
         // Out of range lines and the list view are ignored rather than thrown on.
         if (Large != null || line < 1 || line > Editor.Document.LineCount) return;
-        var doc = Editor.Document.GetLineByNumber(line);
+        var documentLine = Editor.Document.GetLineByNumber(line);
         // Column is clamped to the line, so column 0 or past the end lands on the line's start or
         // end.
-        Editor.CaretOffset = doc.Offset + Math.Clamp(column - 1, 0, doc.Length);
+        Editor.CaretOffset = documentLine.Offset + Math.Clamp(column - 1, 0, documentLine.Length);
         Editor.ScrollTo(line, Math.Max(1, column));
         Editor.Focus();
     }
@@ -206,9 +206,9 @@ public sealed class CodeBox : Grid
         Marks.Items.RemoveAll(m => m.Item3 == ErrorBrush);
         if (Large == null && line >= 1 && line <= Editor.Document.LineCount)
         {
-            var doc = Editor.Document.GetLineByNumber(line);
+            var documentLine = Editor.Document.GetLineByNumber(line);
             // An empty line still gets a one character tint so the error stays visible.
-            Marks.Items.Add((doc.Offset, Math.Max(1, doc.Length), ErrorBrush));
+            Marks.Items.Add((documentLine.Offset, Math.Max(1, documentLine.Length), ErrorBrush));
         }
         Editor.TextArea.TextView.InvalidateLayer(KnownLayer.Background);
     }

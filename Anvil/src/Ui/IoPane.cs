@@ -537,10 +537,10 @@ public sealed class IoPane : DockPanel
             _status.Text = $"{Size(large.Bytes)}  ·  {large.Lines:N0} lines  ·  too large to edit, shown read-only";
             return;
         }
-        int doc = Box.Editor.Document.TextLength;
+        int chars = Box.Editor.Document.TextLength;
         // The status is blank for an empty box. Counts use singular or plural wording, for example
         // "1 character  ·  1 line".
-        _status.Text = doc == 0 ? "" : $"{doc:N0} {(doc == 1 ? "character" : "characters")}  ·  {Box.Editor.Document.LineCount:N0} {(Box.Editor.Document.LineCount == 1 ? "line" : "lines")}";
+        _status.Text = chars == 0 ? "" : $"{chars:N0} {(chars == 1 ? "character" : "characters")}  ·  {Box.Editor.Document.LineCount:N0} {(Box.Editor.Document.LineCount == 1 ? "line" : "lines")}";
     }
 
     /// <summary>

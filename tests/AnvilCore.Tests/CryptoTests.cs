@@ -87,6 +87,9 @@ public class CryptoTests
         Assert.Equal(cert.GetCertHashString(HashAlgorithmName.SHA256), c.Sha256Fingerprint);
         Assert.True(read.PrivateKeyFound);
         Assert.Equal("expired 10 days ago", Certificates.Read(cert.ExportCertificatePem(), Noon.AddDays(100)).Certificates[0].StatusText);
+        // A trusted certificate's trust settings (here "server authentication") follow the certificate.
+        byte[] trust = [0x30, 0x0C, 0x30, 0x0A, 0x06, 0x08, 0x2B, 0x06, 0x01, 0x05, 0x05, 0x07, 0x03, 0x01];
+        Assert.Equal("anvil.test", Assert.Single(Certificates.Read(new string(PemEncoding.Write("TRUSTED CERTIFICATE", [.. cert.RawData, .. trust])), Noon).Certificates).CommonName);
     }
 
     [Fact]

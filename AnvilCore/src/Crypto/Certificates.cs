@@ -183,6 +183,8 @@ public static class Certificates
                 if (!notes.Contains("This looks like a private key or a key bundle (PKCS#8, PKCS#1 or PKCS#12), not shown. It was not opened or kept; keep it secret and paste only certificates here.")) { notes.Add("This looks like a private key or a key bundle (PKCS#8, PKCS#1 or PKCS#12), not shown. It was not opened or kept; keep it secret and paste only certificates here."); }
             }
             else if (tag == Asn1Tag.ObjectIdentifier) { notes.Add("This looks like a PKCS#7 bundle (.p7b), which is not supported. Export the certificates as PEM instead."); }
+            // A TRUSTED CERTIFICATE carries its trust settings, a SEQUENCE, after the certificate.
+            else if (certs.Count > 0 && at > 0) { notes.Add("The trust settings after the certificate were ignored."); }
             else { throw new InputException("This is not a certificate: the data does not have the structure of one."); }
             // The cursor moves by the whole encoded value, so certificates joined back to back in
             // one DER file are each read.

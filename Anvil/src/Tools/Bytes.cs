@@ -103,7 +103,7 @@ internal static class Bytes
 
             return new Border { Background = Kit.Panel2, CornerRadius = new CornerRadius(6), Padding = new Thickness(10), Child = Kit.Stack(0, img, size) };
         }
-        catch (Exception ex) when (ex is NotSupportedException or IOException or ArgumentException or COMException or InvalidOperationException)
+        catch (Exception ex) when (ex is NotSupportedException or IOException or ArgumentException or COMException or InvalidOperationException or FormatException)
         {
             return null;     // WPF reads only some formats, and lazily at that; fall back to showing them as bytes.
         }

@@ -605,8 +605,10 @@ namespace Anvil.Core.Format
 							{
 								node.Kind = NodeKind.Close;
 								if (name is "svg" or "math") svgDepth = Math.Max(0, svgDepth - 1);
-								// A template close tag breaks only after itself, and br, select,
-								// datalist and template start tags break only before themselves.
+								// The gap passes in Go and GoMinify read Left on the gap after a token and
+								// Right on the gap before it. So a template close tag breaks only before
+								// itself, and br, select, datalist and template start tags break only after
+								// themselves; outside, a select or template stays inline.
 								node.Left = block || name == "template" ? Block : Inline;
 								node.Right = block || name is "select" or "datalist" or "template" ? Block : Inline;
 								if (name == "template") node.Left = Inline;
